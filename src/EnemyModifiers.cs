@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
-using RoguelikeMode.Utilities;
 using UnityEngine;
 
 namespace RoguelikeMode.Roguelike

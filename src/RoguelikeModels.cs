@@ -15,6 +15,7 @@ using Landfall.TABS;
 using Landfall.TABS.Workshop;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using RoguelikeMode.Roguelike.UI;
 using UnityEngine;
 
 namespace RoguelikeMode.Roguelike

@@ -182,6 +182,8 @@ namespace RoguelikeMode.Roguelike.UI
             return true;
         }
 
+        public static Transform HiddenRoot => current != null && current.hidden ? current.transform : null;
+
         /// <summary>
         /// A CanvasGroup is added the first time it is needed. Alpha 0 with raycasts and
         /// interaction off hides the 2D UI and blocks clicks, and SetRendering switches off the 3D

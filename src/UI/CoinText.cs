@@ -1,4 +1,3 @@
-using RoguelikeMode.Roguelike.Data;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

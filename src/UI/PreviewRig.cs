@@ -1138,6 +1138,33 @@ namespace RoguelikeMode.Roguelike.UI
             if (renderer != null) renderer.sortingOrder = TopSortingOrder;
         }
 
+        // Geometry readout of a label and its icon.
+        public static Dictionary<string, object> DescribeLabelGeometry(TextMeshPro tmp, SpriteRenderer icon)
+        {
+            if (tmp == null)
+            {
+                return null;
+            }
+            tmp.ForceMeshUpdate(false, false);
+            var b = tmp.textBounds;
+            var data = new Dictionary<string, object>
+            {
+                { "textLeft", b.min.x },
+                { "textRight", b.max.x },
+                { "textWidth", b.size.x },
+                { "rectWidth", tmp.rectTransform.rect.width },
+                { "fontSize", tmp.fontSize },
+            };
+            if (icon != null)
+            {
+                var half = icon.sprite != null ? icon.sprite.bounds.extents.x * icon.transform.localScale.x : 0f;
+                data["iconX"] = icon.transform.localPosition.x;
+                data["iconHalfWidth"] = half;
+                data["gap"] = icon.transform.localPosition.x - half - b.max.x;
+            }
+            return data;
+        }
+
         /// <summary>
         /// Hidden and Current come from the label's localPosition while Shown is converted into
         /// Overlay space, so they agree only when the label is a direct child of Overlay, placed at

@@ -10,7 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using RoguelikeMode.Roguelike.Deck;
 using UnityEngine;
 
 namespace RoguelikeMode.Roguelike.UI

@@ -7,7 +7,6 @@
  * while rig is null.
  */
 using System;
-using RoguelikeMode.Roguelike.Rewards;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -7,7 +7,6 @@
  * else resizes the target, mirrors it into the shadow and calls Animate and the gold Tick.
  */
 using System.Collections.Generic;
-using RoguelikeMode.Roguelike.Themes;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -28,26 +28,4 @@ namespace RoguelikeMode.Roguelike.UI
         public int RefreshCost;
         public int FreeRefreshes;
     }
-
-    public class ItemChoice
-    {
-        public string Label;
-        public string Description;
-        public bool Locked;
-        public Func<GameObject> ModelPrefab;
-        public Vector3 ModelEuler;
-        // Rendered above the 3D model as plain colored text, e.g. cost markers.
-        public string BottomLabel;
-        public Color? BottomLabelColor;
-        // Optional small sprite rendered inline with the bottom-label text.
-        public Sprite BottomLabelIcon;
-        // Tint applied to the inline icon when BottomLabelIcon is set. Null
-        // leaves the icon's own colors untouched.
-        public Color? BottomLabelIconColor;
-        // true => the icon renders to the LEFT of the bottom-label text
-        // instead of to its right.
-        public bool BottomLabelIconLeading;
-        // Fired the moment this entry is picked.
-        public Action OnPickStart;
-    }
 }
