@@ -837,9 +837,9 @@ namespace RoguelikeMode.Roguelike
             // now, and it is enabled only while the player holds at least one unit.
             var screen = CardSelectScreen.Open(
                 "CHOOSE A UNIT", CardChoices.BuildUnitCards(ev), ChooseUnitCard,
-                subButtonLabel: "FORFEIT  " + CoinHud.GainAmount("+" + RunEconomy.ForfeitGold(RoguelikeState.Current)), subButtonAction: delegate { Forfeit(); }, homeAction: BackToHome,
-                subButtonEnabled: ForfeitAllowed(),
-                forfeit: true,
+                footerLabel: "FORFEIT  " + CoinHud.GainAmount("+" + RunEconomy.ForfeitGold(RoguelikeState.Current)), onFooter: delegate { Forfeit(); }, onBack: BackToHome,
+                footerEnabled: ForfeitAllowed(),
+                animatePick: true,
                 refresh: BuildRefresh(() => CardChoices.BuildUnitCards(ev)));
             if (screen != null)
             {
@@ -865,7 +865,7 @@ namespace RoguelikeMode.Roguelike
             var screen = CardSelectScreen.Open(
                 factionName.ToUpperInvariant() + " BONUS - CHOOSE A CARD",
                 CardChoices.BuildBonusCards(ev, faction), ChooseFactionBonusCard,
-                subButtonLabel: null, subButtonAction: null, homeAction: BackToHome, subButtonEnabled: true, forfeit: true,
+                footerLabel: null, onFooter: null, onBack: BackToHome, footerEnabled: true, animatePick: true,
                 refresh: BuildRefresh(() => CardChoices.BuildBonusCards(ev, faction)));
             if (screen != null)
             {
@@ -887,7 +887,7 @@ namespace RoguelikeMode.Roguelike
             var screen = CardSelectScreen.Open(
                 (unit.Entity != null ? (Localizer.GetSinglePhrase(unit.Entity.Name) ?? "UNIT") : "UNIT").ToUpperInvariant() + " BONUS - CHOOSE A CARD",
                 CardChoices.BuildUnitBonusCards(ev, unit), ChooseUnitBonusCard,
-                subButtonLabel: null, subButtonAction: null, homeAction: BackToHome, subButtonEnabled: true, forfeit: true,
+                footerLabel: null, onFooter: null, onBack: BackToHome, footerEnabled: true, animatePick: true,
                 refresh: BuildRefresh(() => CardChoices.BuildUnitBonusCards(ev, unit)));
             if (screen != null)
             {
@@ -965,9 +965,9 @@ namespace RoguelikeMode.Roguelike
 
         private static void ShowLevelSelect(SelectLevelEvent ev)
         {
-            // Level picks pass forfeit: false.
+            // Level picks pass animatePick: false.
             CardSelectScreen.Open("CHOOSE A LEVEL", CardChoices.BuildLevelCards(ev), ChooseLevelCard,
-                subButtonLabel: null, subButtonAction: null, homeAction: BackToHome, subButtonEnabled: true, forfeit: false,
+                footerLabel: null, onFooter: null, onBack: BackToHome, footerEnabled: true, animatePick: false,
                 refresh: BuildRefresh(() => CardChoices.BuildLevelCards(ev)));
         }
 

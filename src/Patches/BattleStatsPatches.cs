@@ -4,8 +4,8 @@
  * and damage to units and unit deaths feed BattleStats and BattleRewards. After a match,
  * BattleExit, TabContinuePatch and RedirectContinuePatch steer the game's restart and placement
  * steps through RoguelikeState.PostBattle: RetryInPlace lets the game retry, ContinueArmed lets
- * one restart through after a win, and ItemChest or Loss records what follows the return to the
- * main menu. Errors are reported through PatchGuard.
+ * one restart through after a win, and MenuAfterWin or MenuAfterLoss records what follows the
+ * return to the main menu. Errors are reported through PatchGuard.
  */
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
@@ -466,9 +466,9 @@ namespace RoguelikeMode.Roguelike.Patches
                 {
                     RoguelikeFlow.RecordDefeat();
                 }
-                // PostBattle records what follows the menu load: ItemChest after a win, Loss
-                // otherwise.
-                RoguelikeState.PostBattle = wonBattle ? PostBattleIntent.ItemChest : PostBattleIntent.Loss;
+                // PostBattle records what follows the menu load: MenuAfterWin after a win,
+                // MenuAfterLoss otherwise.
+                RoguelikeState.PostBattle = wonBattle ? PostBattleIntent.MenuAfterWin : PostBattleIntent.MenuAfterLoss;
                 RoguelikeMode.Roguelike.UI.TransitionCover.Raise(delegate
                 {
                     if (RoguelikeRunner.Instance != null)

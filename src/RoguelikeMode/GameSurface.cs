@@ -98,6 +98,11 @@ namespace RoguelikeMode
             }
         }
 
+        /// <summary>How many probes the last Validate resolved, out of Total.</summary>
+        public static int Found { get; private set; }
+
+        public static int Total => Probes.Length;
+
         public static FieldInfo Field(Type type, string name)
         {
             string key = type.FullName + "." + name;
@@ -160,6 +165,7 @@ namespace RoguelikeMode
                     critical.Add(p.Type.Name + "." + p.Name);
                 }
             }
+            Found = resolved;
 
             // With all thirteen probes found this logs "Game members resolved: 13/13" as info; one
             // non-critical miss gives 12/13 as a warning and an empty returned list.

@@ -19,6 +19,9 @@ namespace RoguelikeMode
     /// </summary>
     public static class SaveIO
     {
+        /// <summary>The mod's folder under the game's data path, where every save file lies.</summary>
+        public static string SaveDirectory => Path.Combine(UnityEngine.Application.persistentDataPath, "RoguelikeMode");
+
         /// <summary>Writes via a durable sibling temp file, then swaps it into place.</summary>
         public static void WriteAtomic(string path, string text, string prevPath)
         {

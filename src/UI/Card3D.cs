@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Landfall.TABS;
 
 namespace RoguelikeMode.Roguelike.UI
 {
@@ -99,6 +100,7 @@ namespace RoguelikeMode.Roguelike.UI
         private Vector3 factionIconFitScale = Vector3.one;     // the icon's fitted scale, which the pulse multiplies
         private Vector3 factionIconShadowFitScale = Vector3.one;
         private TextMeshPro factionCountLabel;                 // recolored, not pulsed
+        private TextMeshPro deckCountLabel;                    // UpdateCounters rewrites it
         private string bottomLabelText;                        // the deck counter text
         private Color? choiceFactionColor;
         private Material frameMat;                             // the tinted "Card Frame Material"
@@ -112,6 +114,7 @@ namespace RoguelikeMode.Roguelike.UI
         private float faceSurfaceZ;
         private float faceTier;
         private Color centerColor = Color.white;
+        private Color centerIconColor = Color.white;
         private TextMeshPro centerText;
         private SpriteRenderer centerIcon;
 
@@ -125,7 +128,9 @@ namespace RoguelikeMode.Roguelike.UI
         private float spinDeg;                                 // discard spin about the vertical
         private Coroutine spinRoutine;
         private TextMeshPro backText;
+        private CardBackList backList;                         // the back lines, when the choice has any
         private Material backMat;
+        private GoldFramePattern.Entry goldPattern;            // the shared gold frame, for a GoldFrame choice
 
         private const float SpinExp = 4f;                      // exponential decay rate of the discard spin
 
@@ -150,7 +155,7 @@ namespace RoguelikeMode.Roguelike.UI
         /// </summary>
         public static bool Available
         {
-            get { return CardAssets.CardPrefab != null && UiFactory.GetMenuFont() != null; }
+            get { return CardAssets.CardPrefab != null && MenuButtons.GetMenuFont() != null; }
         }
 
         // Pre-construction card size: the card prefab's bounds, measured once by instantiating
@@ -226,11 +231,11 @@ namespace RoguelikeMode.Roguelike.UI
         /// falls back to the 2D card, and this component is expected to destroy itself).
         /// </summary>
         public bool SetupCard(CardChoice choice, RectTransform shadowParent,
-            int rtHeight = RtHeight, bool tintable = false)
+            int rtHeight = RtHeight, bool tintable = false, int msaa = PreviewRig.DefaultMsaa)
         {
             try
             {
-                BuildRig(choice, shadowParent, rtHeight, tintable);
+                BuildRig(choice, shadowParent, rtHeight, tintable, msaa);
                 return true;
             }
             catch (Exception e)
@@ -241,11 +246,11 @@ namespace RoguelikeMode.Roguelike.UI
             }
         }
 
-        private void BuildRig(CardChoice choice, RectTransform shadowParent, int rtHeight, bool tintable)
+        private void BuildRig(CardChoice choice, RectTransform shadowParent, int rtHeight, bool tintable, int msaa)
         {
             rectTr = GetComponent<RectTransform>();
 
-            milestoneChoice = choice.Milestone;
+            milestoneChoice = choice.Milestone || choice.UnitMilestone;
             choiceFactionColor = choice.FactionColor;
             if (choice.FactionColor.HasValue && choice.FactionColor.Value.a > 0.01f)
             {
@@ -278,7 +283,15 @@ namespace RoguelikeMode.Roguelike.UI
             AttachBackFace(face.transform, faceOverlay, cardBounds, choice);
             CaptureFrontGraphics();
 
-            rig.Frame(cardBounds, rtHeight, tintable);
+            rig.Frame(cardBounds, rtHeight, tintable, msaa);
+            // A gold frame composites the shared pattern over this card's image.
+            if (choice.GoldFrame && rig.Rt != null)
+                goldPattern = GoldFramePattern.Claim(rig.Rt.width, rig.Rt.height, msaa, choice.GoldTint);
+            if (goldPattern != null)
+            {
+                GetComponent<RawImage>().material = GoldFramePattern.CompositeFor(goldPattern, null);
+                GoldFramePattern.BeginShow(goldPattern);
+            }
 
             FaceRect = rig.UiRect(layoutFace);
             DiamondCenter = hasDiamond
@@ -420,12 +433,19 @@ namespace RoguelikeMode.Roguelike.UI
             {
                 AddIconRow(overlay, bgCenter, bgW, bgH, surfaceZ, tier, choice);
             }
-            else if (!string.IsNullOrEmpty(choice.Badge))
+            else if (!string.IsNullOrEmpty(choice.CostLabel ?? choice.Badge))
             {
-                rig.AddText(overlay, "Cost", choice.Badge, CostColor,
+                // A cost label (a level's gold) takes the cost row before the badge, with its icon
+                // trailing the text.
+                bool costLabel = choice.CostLabel != null;
+                var cost = rig.AddText(overlay, "Cost", costLabel ? choice.CostLabel : choice.Badge,
+                    costLabel ? choice.CostLabelColor ?? CostColor : CostColor,
                     new Vector3(bgCenter.x, bgCenter.y + bgH * CostCenterYFrac, surfaceZ - tier * 2f),
                     bgW * 0.5f, bgH * CostHeightFrac, TextAlignmentOptions.Center, false,
                     -1f);
+                if (costLabel && choice.CostLabelIcon != null)
+                    rig.AttachTextHeightIcon(cost, choice.CostLabelIcon, choice.CostLabelIconColor ?? Color.white,
+                        PreviewRig.LabelIconGapFrac);
             }
 
             AddCounterLabels(overlay, cardBounds, layoutFace, tier, choice, labelMaxSize * CounterSizeScale);
@@ -502,7 +522,7 @@ namespace RoguelikeMode.Roguelike.UI
             if (!string.IsNullOrEmpty(choice.BottomLabel))
             {
                 bottomLabelText = choice.BottomLabel;
-                var rightRect = rig.AddText(overlay, "DeckCountLabel", choice.BottomLabel, choice.BottomLabelColor ?? CounterColor,
+                var rightRect = deckCountLabel = rig.AddText(overlay, "DeckCountLabel", choice.BottomLabel, choice.BottomLabelColor ?? CounterColor,
                     new Vector3(face.center.x, face.min.y + inset + counterH * 0.5f, labelZ),
                     faceW * DeckCountWidthFrac, counterH, TextAlignmentOptions.Center, false, fontMax);
                 var rightPos = new Vector3(face.center.x, cardBounds.min.y - gap - counterH * 0.5f, labelZ);
@@ -562,7 +582,7 @@ namespace RoguelikeMode.Roguelike.UI
         {
             if (underlayLogged) return;
             underlayLogged = true;
-            var mat = UiFactory.GetMenuFont() != null ? UiFactory.GetMenuFont().material : null;
+            var mat = MenuButtons.GetMenuFont() != null ? MenuButtons.GetMenuFont().material : null;
             if (mat == null || !mat.HasProperty("_UnderlayOffsetX")) return;
             Log.Debug("Menu font underlay: offset=(" + mat.GetFloat("_UnderlayOffsetX") + "," + mat.GetFloat("_UnderlayOffsetY") +
                 ") dilate=" + mat.GetFloat("_UnderlayDilate") + " softness=" + mat.GetFloat("_UnderlaySoftness") +
@@ -620,14 +640,23 @@ namespace RoguelikeMode.Roguelike.UI
             else
                 Log.Warn("Bundle has no MFD/FlatColor material; the flipped card shows its tinted back.");
 
-            // Description box on the back, sized from the face.
-            if (string.IsNullOrEmpty(choice.Description)) return;
+            // Description box on the back, sized from the face; back lines (a level's details)
+            // take the back instead, as a list scrolled by the wheel.
             var b = layoutFace;
             float faceH = b.size.y, faceW = b.size.x;
             float surfaceZ = cardBounds.size.y * SurfaceOffsetFrac;
+            var backPos = new Vector3(b.center.x, b.center.y + faceH * BackTextCenterYFrac, cardBounds.max.z + surfaceZ * BackTextTierMultiplier);
+            if (choice.BackLines != null && choice.BackLines.Count > 0)
+            {
+                backList = new CardBackList(rig, overlay, b, backPos, Quaternion.AngleAxis(180f, FlipAxis),
+                    BackTextWidthFrac, choice.BackLines);
+                backList.LoadIcons();
+                canFlip = true;
+                return;
+            }
+            if (string.IsNullOrEmpty(choice.Description)) return;
             backText = rig.AddText(overlay, "BackDescription", choice.Description, BackTextColor,
-                new Vector3(b.center.x, b.center.y + faceH * BackTextCenterYFrac, cardBounds.max.z + surfaceZ * BackTextTierMultiplier),
-                faceW * BackTextWidthFrac, faceH * BackTextHeightFrac, TextAlignmentOptions.Center, true,
+                backPos, faceW * BackTextWidthFrac, faceH * BackTextHeightFrac, TextAlignmentOptions.Center, true,
                 faceH * BackTextSizeCapFrac * 10f);
             backText.transform.localRotation = Quaternion.AngleAxis(180f, FlipAxis);
             canFlip = true;
@@ -657,9 +686,10 @@ namespace RoguelikeMode.Roguelike.UI
         /// Center label over the card face: an optional icon with text, shown as the
         /// silhouette fades in.
         /// </summary>
-        public void SetCenterLabel(string text, Sprite icon, Color color)
+        public void SetCenterLabel(string text, Sprite icon, Color color, Color iconColor)
         {
             centerColor = color;
+            centerIconColor = iconColor;
             if (centerText == null)
             {
                 if (rig == null || faceOverlay == null) return;
@@ -718,7 +748,7 @@ namespace RoguelikeMode.Roguelike.UI
             // The center label fades in with the silhouette.
             float textAlpha = centerColor.a * t;
             if (centerText != null) centerText.color = new Color(centerColor.r, centerColor.g, centerColor.b, textAlpha);
-            if (centerIcon != null) centerIcon.color = new Color(centerColor.r, centerColor.g, centerColor.b, textAlpha);
+            if (centerIcon != null) centerIcon.color = new Color(centerIconColor.r, centerIconColor.g, centerIconColor.b, textAlpha);
             silhouetteApplied = t > 0f;
             rig.Invalidate();
         }
@@ -762,7 +792,7 @@ namespace RoguelikeMode.Roguelike.UI
             ApplyTurnState();
         }
 
-        // Past 90 degrees the face overlay (except the back text and center label) hides
+        // Past 90 degrees the face overlay (except the back text or list and center label) hides
         // and the back material shows.
         private void ApplyTurnState()
         {
@@ -773,6 +803,7 @@ namespace RoguelikeMode.Roguelike.UI
             if (faceOverlay != null)
                 foreach (Transform child in faceOverlay)
                     if ((backText == null || child != backText.transform) &&
+                        (backList == null || child != backList.Panel) &&
                         (centerText == null || child != centerText.transform))
                         child.gameObject.SetActive(!back);
             SetBackShell(back);
@@ -907,6 +938,23 @@ namespace RoguelikeMode.Roguelike.UI
             milestoneForced = milestoneOverride;
         }
 
+        void ICardView.SimulateHover(bool on) { SimulateHover(on); }
+
+        // This card has no keyhole face.
+        public bool IsKeyhole { get { return false; } }
+
+        /// <summary>
+        /// Refreshes the tallies in place from a rebuilt choice: the faction and deck counts and
+        /// the milestone flag.
+        /// </summary>
+        public void UpdateCounters(CardChoice choice)
+        {
+            if (factionCountLabel != null) factionCountLabel.text = choice.FactionLabel ?? "";
+            if (deckCountLabel != null) deckCountLabel.text = bottomLabelText = choice.BottomLabel ?? "";
+            milestoneChoice = choice.Milestone || choice.UnitMilestone;
+            if (rig != null) rig.Invalidate();
+        }
+
         // Console sheen play: a negative hold plays the sweep once; >= 0 pins it
         public void PlaySheen(float hold = -1f)
         {
@@ -1023,6 +1071,13 @@ namespace RoguelikeMode.Roguelike.UI
                 }
             }
             if (spinRoutine != null) rig.Invalidate();
+            if (backList != null)
+            {
+                // While the back shows under the pointer, each wheel notch scrolls one row.
+                float wheel = Input.mouseScrollDelta.y;
+                if (flipTarget && IsHovered && wheel != 0f) backList.ScrollBy(wheel > 0f ? -1 : 1);
+                backList.Tick(k);
+            }
             UpdateSilhouette(dt);
         }
 
@@ -1073,6 +1128,14 @@ namespace RoguelikeMode.Roguelike.UI
         // Releases the rig's owned objects; safe to call whether or not setup completed.
         private void Cleanup()
         {
+            if (goldPattern != null)
+            {
+                GoldFramePattern.EndShow(goldPattern);
+                GoldFramePattern.Release(goldPattern);
+                goldPattern = null;
+            }
+            if (backList != null) backList.Dispose();
+            backList = null;
             if (rig != null) rig.Cleanup();
             factionIconSr = null;
             factionIconShadowTr = null;

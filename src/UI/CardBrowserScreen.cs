@@ -440,7 +440,7 @@ namespace RoguelikeMode.Roguelike.UI
             // records the choice and rebuilds; the items tab only rebuilds.
             if (id == TabRoute)
             {
-                if ((bool)route && !route.Show(RoguelikeState.Current, interactive: false))
+                if ((bool)route && !route.Show(RoguelikeState.Current, preview: false))
                 {
                     Log.Warn("Route tab: there is no run to show a timeline for.");
                 }

@@ -24,6 +24,13 @@ namespace RoguelikeMode.Roguelike.UI
 
         public Color? Badge2Color;
 
+        /// <summary>
+        /// Shows the cost row as BadgeIconCount copies of the loaded icon, in place of the badge.
+        /// </summary>
+        public Action<Action<Sprite>> BadgeIconLoader;
+
+        public int BadgeIconCount;
+
         public string CostLabel;
 
         public Color? CostLabelColor;

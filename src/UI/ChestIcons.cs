@@ -66,6 +66,6 @@ namespace RoguelikeMode.Roguelike.UI
         /// <summary>
         /// Unlike chest.png, picker.png is given no fallback.
         /// </summary>
-        private static readonly CachedPngSprite picker = new CachedPngSprite("picker.png");
+        private static readonly CachedPngSprite picker = new CachedPngSprite("picker.png", null);
     }
 }

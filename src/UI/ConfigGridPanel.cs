@@ -180,7 +180,7 @@ namespace RoguelikeMode.Roguelike.UI
                 // Roster units without a blueprint are skipped.
                 if (blueprint == null) continue;
                 AddCardRow(new ConfigRow { Entry = ConfigCatalog.UnitEntry(unitId), UnitId = unitId },
-                    CardChoices.BuildUnitChoice(unitId, blueprint), unitId);
+                    CardChoices.BuildUnitChoice(unitId, blueprint, null, false, false), unitId);
             }
             grid.Relayout();
         }
@@ -197,7 +197,7 @@ namespace RoguelikeMode.Roguelike.UI
                 IntConfigEntry entry = ConfigCatalog.BonusEntry(selectedFactionId, def.Id);
                 if (entry == null) continue;
                 AddCardRow(new ConfigRow { Entry = entry, BonusId = def.Id, FactionId = selectedFactionId },
-                    CardChoices.BuildBonusChoice(def, faction), null);
+                    CardChoices.BuildBonusChoice(def, faction, null, false), null);
             }
             grid.Relayout();
         }
@@ -247,7 +247,7 @@ namespace RoguelikeMode.Roguelike.UI
             // QtyCharacterLimit lets at most two characters be typed.
             row.Field = ConfigSettingsPanel.BuildNumberField(row, widget,
                 new Vector2(QtyButtonSize, QtyButtonSize), new Vector2(0.5f, 0.5f),
-                Vector2.zero, QtyFontSize, QtyCharacterLimit);
+                Vector2.zero, QtyFontSize, QtyCharacterLimit, TMP_InputField.ContentType.IntegerNumber);
             RectTransform fieldRt = row.Field.GetComponent<RectTransform>();
             // The field stretches between the steppers, inset QtyButtonSize + QtyButtonGap = 46 on
             // each side, so in a 200-wide cell it is 108 wide.

@@ -224,9 +224,9 @@ namespace RoguelikeMode.Roguelike.UI
                     }
                     break;
                 case Intro.Sweep:
-                    // Stays in Sweep while the driver reports any reveal state other than Hidden;
-                    // with no background driver it moves on at once.
-                    if (driver != null && driver.RevealState != RevealState.Hidden)
+                    // Stays in Sweep while the driver's reveal is still sweeping In; with no
+                    // background driver it moves on at once.
+                    if (driver != null && driver.RevealState == LowPolyMaterial.Reveal.In)
                     {
                         return;
                     }

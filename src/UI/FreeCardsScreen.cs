@@ -182,7 +182,7 @@ namespace RoguelikeMode.Roguelike.UI
             if (continueShown) return;
             continueShown = true;
             continueButton = UiFactory.CreateTextButton(transform, "ContinueButton", ContinueLabel, ContinueFontSize,
-                new Vector2(0.5f, 0.5f), new Vector2(0f, FooterY), ContinueHitSize, () => Continue());
+                new Vector2(0.5f, 0.5f), new Vector2(0f, FooterY), ContinueHitSize, () => Continue(), false);
             continueGroup = continueButton.gameObject.AddComponent<CanvasGroup>();
             continueGroup.alpha = 0f;
             StartCoroutine(FadeGroup(continueGroup, 1f, ContinueFadeSec));

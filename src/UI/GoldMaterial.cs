@@ -356,7 +356,7 @@ namespace RoguelikeMode.Roguelike.UI
                     // cos(az) is -0.707 and cos(el) is 0.819, which gives roughly (-0.579, 0.574,
                     // -0.579); at an elevation of 90 degrees the vector is (0,1,0) whatever the
                     // angle.
-                    var az = LightAngle * Mathf.Deg2Rad, el = LightElevation * Mathf.Deg2Rad;
+                    float az = LightAngle * Mathf.Deg2Rad, el = LightElevation * Mathf.Deg2Rad;
                     return new Vector3(
                         Mathf.Cos(az) * Mathf.Cos(el),
                         Mathf.Sin(el),

@@ -114,7 +114,7 @@ namespace RoguelikeMode.Roguelike.UI
             int rtHeight = 768, int msaa = 4, bool staged = false)
         {
             return TrySetup(() => Build(itemChoice, shadowParent, rtHeight, msaa, staged),
-                "item");
+                "item", "; the item is not shown");
         }
 
         private static void EnsureItemGlyph()
@@ -162,7 +162,7 @@ namespace RoguelikeMode.Roguelike.UI
             // Worked out before the model is added, from the pivot's table pose and the item's
             // ModelEuler.
             spinAxisLocal = Quaternion.Inverse(pivot.localRotation) * Vector3.up;
-            modelRoot = ItemModels.InstantiateForPreview(modelPrefab, spinPivot, keepPhysics: true).transform;
+            modelRoot = ItemModels.InstantiateForPreview(modelPrefab, spinPivot, stripHands: true).transform;
             // The model must be fitted before its bounds are read for the label layout below.
             FitModel(modelRoot, pivot, rigBase, boxSize);
             boxCenter = rigBase;
@@ -178,7 +178,7 @@ namespace RoguelikeMode.Roguelike.UI
             float labelZ = body.max.z + stepZ;
             frontZ = cardFront - stepZ * FrontTiers;
 
-            rig.PrepareRenderers(modelRoot, lockLighting: false);
+            rig.PrepareRenderers(modelRoot, meshOnly: false);
             if (choice.Golden) DressGold();
 
             float overlayZ = labelZ;
@@ -191,13 +191,13 @@ namespace RoguelikeMode.Roguelike.UI
             nameText = rig.AddText(overlay, "Name",
                 choice.Locked ? "?" : (choice.Label ?? ""),
                 NameColor, nameCenter, boxSize.x * NameWidthFrac, nameH,
-                TextAlignmentOptions.Center, backBlocker: false, sizeCap: p);
+                TextAlignmentOptions.Center, wrap: false, maxFontSize: p);
             // Puts the name's center above the model's top by the gap plus half the label height,
             // so its lower edge clears the model.
             Vector3 nameGround = new Vector3(body.center.x,
                 body.max.y + boxSize.y * NameGapFrac + nameH * 0.5f, overlayZ);
-            rig.AddSlideLabel(nameText.transform, nameGround, behind: false,
-                ground: default(Vector3), frontFacing: true);
+            rig.AddSlideLabel(nameText.transform, nameGround, pulse: false,
+                scaleCenter: default(Vector3), fade: true);
 
             if (!string.IsNullOrEmpty(choice.Description))
             {
@@ -207,8 +207,8 @@ namespace RoguelikeMode.Roguelike.UI
                     new Color(1f, 1f, 1f, 0f),
                     new Vector3(rigBase.x, rigBase.y, cardFront - stepZ * DescriptionTiers),
                     boxSize.x * DescriptionWidthFrac, boxSize.y * DescriptionHeightFrac,
-                    TextAlignmentOptions.Center, backBlocker: true,
-                    sizeCap: boxSize.y * DescriptionSizeCapFrac * 10f);
+                    TextAlignmentOptions.Center, wrap: true,
+                    maxFontSize: boxSize.y * DescriptionSizeCapFrac * 10f);
             }
 
             if (!string.IsNullOrEmpty(choice.BottomLabel))
@@ -218,7 +218,7 @@ namespace RoguelikeMode.Roguelike.UI
                     choice.BottomLabel,
                     choice.BottomLabelColor ?? PreviewRig.LabelColor,
                     nameCenter, boxSize.x, hrH, TextAlignmentOptions.Center,
-                    backBlocker: false, sizeCap: p * HintSizeScale);
+                    wrap: false, maxFontSize: p * HintSizeScale);
                 // Mirrors nameGround below the model's bottom. It is passed by ref so
                 // AttachLabelIcon can adjust it before the slide label is added.
                 Vector3 hintGround = new Vector3(body.center.x,
@@ -232,13 +232,13 @@ namespace RoguelikeMode.Roguelike.UI
                         hintIconBase, choice.BottomLabelIconLeading, hrH,
                         ref hintGround, SilhouetteSec);
                 }
-                rig.AddSlideLabel(hint.transform, hintGround, behind: false,
-                    ground: default(Vector3), frontFacing: true);
+                rig.AddSlideLabel(hint.transform, hintGround, pulse: false,
+                    scaleCenter: default(Vector3), fade: true);
             }
 
             // Framing and the hit area come after all content exists. The outline radius is kept
             // so ApplySilhouette can shrink it from its full size.
-            rig.Frame(cardBox, rtHeight, rigLighting: true, msaa);
+            rig.Frame(cardBox, rtHeight, withTint: true, msaa);
             rig.BuildHitArea(rig.FullRect);
             rig.BuildShadow(shadowParent);
             if (rig.HasOutline) outlineRadius = rig.OutlineRadiusPx;

@@ -910,7 +910,7 @@ namespace RoguelikeMode.Roguelike.UI
         /// With a loader the sprite may arrive later, when it is fitted and the rig invalidated;
         /// without one the renderer stays empty until the caller assigns a sprite.
         /// </summary>
-        public SpriteRenderer AddSprite(Transform parent, string spriteName, Vector3 worldPos, float targetW, float targetH, Color color, Action<Action<Sprite>> loader)
+        public SpriteRenderer AddSprite(Transform parent, string spriteName, Vector3 worldPos, float targetW, float targetH, Color color, Action<Action<Sprite>> loader = null)
         {
             GameObject go = new GameObject(spriteName, typeof(SpriteRenderer));
             go.transform.SetParent(parent, false);

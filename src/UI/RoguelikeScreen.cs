@@ -94,7 +94,7 @@ namespace RoguelikeMode.Roguelike.UI
             continueRect = continueButton != null
                 ? continueButton.GetComponent<RectTransform>() : null;
             var collectionButton = MenuButtons.CloneMenuButton(transform, "CollectionButton",
-                "COLLECTION", CardBrowserScreen.OpenCollection,
+                "COLLECTION", () => CardBrowserScreen.OpenCollection(),
                 new Vector2(0f, -300f));
             collectionRect = collectionButton != null
                 ? collectionButton.GetComponent<RectTransform>() : null;

@@ -35,6 +35,9 @@ namespace RoguelikeMode.Roguelike.UI
         private static readonly Color IconCurrent = Color.white;
         private static readonly Color StrokeColor = Color.white;
 
+        /// <summary>The band's geometry (TimelineLook.For): Classic is the constants above, Polygon the default look.</summary>
+        public enum Look { Classic, Polygon }
+
         // ---- view state, shared across the in-run instances and reset with the session ----
         private static int lastShownSeed;
         private static int lastShownIndex = -1;
@@ -49,8 +52,19 @@ namespace RoguelikeMode.Roguelike.UI
         public float ShownCenter { get { return shownCenter; } }
         public bool Sliding { get { return sliding; } }
 
+        public RoguelikeSession Session { get { return session; } }
+        /// <summary>The event the view is on; Navigate moves it, CurrentIndex stays the run's event.</summary>
+        public int CurrentKeyIndex { get { return keyIndex; } }
+        public bool AtRun { get { return keyIndex == currentIndex; } }
+        /// <summary>Route steps (OnRoute events); an off-route event shares the step before it.</summary>
+        public int StepCount { get { return session.Events.FindAll(e => e.OnRoute).Count; } }
+        public int CurrentStep { get { return Mathf.Max(0, session.Events.GetRange(0, keyIndex + 1).FindAll(e => e.OnRoute).Count - 1); } }
+
         private RoguelikeSession session;
         private int currentIndex;
+        private int keyIndex;
+        private bool preview;
+        private TimelineLook lk;
         private readonly List<Slot> slots = new List<Slot>();
         private int windowMin = int.MaxValue;
         private int windowMax = int.MinValue;
@@ -69,7 +83,8 @@ namespace RoguelikeMode.Roguelike.UI
         public static float BandWidth { get { return 1200f; } }
         public static float BandHeight { get { return 110f; } }
 
-        public static RunTimeline Create(Transform parent, RoguelikeSession session, Vector2 anchoredPosition)
+        /// <summary>A preview neither resumes from nor records the shown point shared by the in-run timelines.</summary>
+        public static RunTimeline Create(Transform parent, RoguelikeSession session, Vector2 anchoredPosition, bool preview, Look look)
         {
             if (parent == null || session == null || session.Events == null || session.Events.Count == 0)
             {
@@ -82,11 +97,15 @@ namespace RoguelikeMode.Roguelike.UI
             rt.pivot = new Vector2(0.5f, 0.5f);
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
             rt.anchoredPosition = anchoredPosition;
-            rt.sizeDelta = new Vector2(BandWidth, BandHeight);
+            TimelineLook lk = TimelineLook.For(look);
+            rt.sizeDelta = new Vector2(lk.BandWidth, lk.BandHeight);
 
             RunTimeline timeline = go.AddComponent<RunTimeline>();
             timeline.session = session;
             timeline.currentIndex = Mathf.Clamp(session.CurrentIndex, 0, session.Events.Count - 1);
+            timeline.keyIndex = timeline.currentIndex;
+            timeline.preview = preview;
+            timeline.lk = lk;
             timeline.Init();
             current = timeline;
             return timeline;
@@ -116,7 +135,7 @@ namespace RoguelikeMode.Roguelike.UI
             // A return abandons a route, so resume from the point shown last, even if the run moved
             // on while the overlay was closed; capped by the window size for long gaps.
             int center = currentIndex;
-            bool resume = lastShownSeed == session.Seed
+            bool resume = !preview && lastShownSeed == session.Seed
                           && lastShownIndex >= 0
                           && lastShownIndex < currentIndex
                           && (currentIndex - lastShownIndex) <= VisibleEach;
@@ -138,6 +157,10 @@ namespace RoguelikeMode.Roguelike.UI
                 Layout(shownCenter);
             }
 
+            if (preview)
+            {
+                return;
+            }
             lastShownIndex = currentIndex;
             lastShownSeed = session.Seed;
         }
@@ -154,15 +177,30 @@ namespace RoguelikeMode.Roguelike.UI
         public void Replay(int fromIndex)
         {
             fromIndex = Mathf.Clamp(fromIndex, 0, session.Events.Count - 1);
+            keyIndex = currentIndex;
             EnsureWindow(Mathf.Min(fromIndex, currentIndex), Mathf.Max(fromIndex, currentIndex));
             StartSlide(fromIndex);
         }
 
-        private void StartSlide(int fromIndex)
+        /// <summary>Moves the view by delta events (clamped to the run); false when it did not move.</summary>
+        public bool Navigate(int delta)
+        {
+            int to = Mathf.Clamp(keyIndex + delta, 0, session.Events.Count - 1);
+            if (to == keyIndex)
+            {
+                return false;
+            }
+            EnsureWindow(Mathf.Min(keyIndex, to), Mathf.Max(keyIndex, to));
+            keyIndex = to;
+            StartSlide(shownCenter);
+            return true;
+        }
+
+        private void StartSlide(float fromIndex)
         {
             sliding = true;
             slideFrom = fromIndex;
-            slideTo = currentIndex;
+            slideTo = keyIndex;
             slideT = 0f;
             shownCenter = slideFrom;
             Layout(shownCenter);
@@ -198,8 +236,9 @@ namespace RoguelikeMode.Roguelike.UI
         private void EnsureWindow(int from, int to)
         {
             // A buffer so the far side of the window never flashes in on entry.
-            int lo = Mathf.Max(0, from - VisibleEach - 2);
-            int hi = Mathf.Min(session.Events.Count - 1, to + VisibleEach + 2);
+            int each = Mathf.CeilToInt(lk.StepsAt(lk.HalfWidth)) + 1;
+            int lo = Mathf.Max(0, from - each);
+            int hi = Mathf.Min(session.Events.Count - 1, to + each);
             for (int i = lo; i <= hi; i++)
             {
                 if (i >= windowMin && i <= windowMax)
@@ -268,7 +307,7 @@ namespace RoguelikeMode.Roguelike.UI
         // ---- positions, sizes, and the fade toward the edges ----
         private void Layout(float center)
         {
-            float half = BandWidth * 0.5f;
+            float half = lk.HalfWidth;
             float hi = float.MaxValue;
             float lo = float.MinValue;
             Slot lineChosen = null;
@@ -279,7 +318,7 @@ namespace RoguelikeMode.Roguelike.UI
                 Slot slot = slots[i];
                 float distance = slot.Step.Index - center;
                 float abs = Mathf.Abs(distance);
-                float visible = Mathf.Clamp01(VisibleEach + 1 - abs);
+                float visible = 1f - Mathf.Clamp01((abs - lk.FadeStart) / Mathf.Max(lk.FadeEnd - lk.FadeStart, 0.01f));
                 if (visible <= 0f)
                 {
                     if (slot.Root.gameObject.activeSelf)
@@ -293,21 +332,22 @@ namespace RoguelikeMode.Roguelike.UI
                     slot.Root.gameObject.SetActive(true);
                 }
 
-                float x = distance * SlotSpacing;
+                float x = lk.XAt(distance);
                 if (x < hi) hi = x;
                 if (x > lo) lo = x;
 
                 float roundness = 1f - Mathf.Clamp01(abs);
-                bool past = distance < 0f;
-                float diameter = Mathf.Lerp(InactiveDiameter, CurrentDiameter, roundness);
-                Color backing = Color.Lerp(past ? BackingPast : BackingFuture, BackingCurrent, roundness);
-                Color iconColor = Color.Lerp(past ? IconPast : IconFuture, IconCurrent, roundness) * slot.Step.IconTint;
+                float shade = 1f - Mathf.Clamp01((abs - lk.ColorFadeStart) / Mathf.Max(lk.ColorFadeEnd - lk.ColorFadeStart, 0.01f));
+                bool past = slot.Step.Index < currentIndex;
+                float diameter = Mathf.Lerp(lk.Diameter, lk.SelectedDiameter, roundness);
+                Color backing = Color.Lerp(past ? BackingPast : BackingFuture, BackingCurrent, shade);
+                Color iconColor = Color.Lerp(past ? IconPast : IconFuture, IconCurrent, shade) * slot.Step.IconTint;
                 iconColor.a *= slot.Step.IconAlpha;
 
                 slot.Root.anchoredPosition = new Vector2(x, 0f);
-                slot.StrokeRt.sizeDelta = Vector2.one * (diameter + StrokeWidth * 2f);
+                slot.StrokeRt.sizeDelta = Vector2.one * (diameter + lk.RingWidth * 2f);
                 slot.BackingRt.sizeDelta = Vector2.one * diameter;
-                slot.IconRt.sizeDelta = Vector2.one * (diameter * IconFrac);
+                slot.IconRt.sizeDelta = Vector2.one * (diameter * lk.IconFraction);
                 slot.Stroke.color = new Color(StrokeColor.r, StrokeColor.g, StrokeColor.b,
                     roundness * visible);
                 slot.Backing.color = new Color(backing.r, backing.g, backing.b, visible);
@@ -352,12 +392,6 @@ namespace RoguelikeMode.Roguelike.UI
             SelectUnitEvent unit = ev as SelectUnitEvent;
             if (unit != null)
             {
-                if (unit.TimeBonus)
-                {
-                    SetChest(step);
-                    return step;
-                }
-
                 step.Kind = (past && unit.ChosenId == "FORFEIT") ? "forfeit" : "unit";
                 step.IconName = "PEASANT";
                 step.Loader = unitLoader;

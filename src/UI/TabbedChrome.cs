@@ -106,7 +106,7 @@ namespace RoguelikeMode.Roguelike.UI
         // Sprite first, label after it, both vertically centered on the strip.
         private void BuildTitle()
         {
-            titleIcon = UiFactory.CreateIcon(transform, "TitleIcon", TitleIconSize);
+            titleIcon = UiFactory.CreateIcon(transform, "TitleIcon", TitleIconSize, null);
             var iconRect = titleIcon.rectTransform;
             iconRect.anchorMin = iconRect.anchorMax = new Vector2(0f, 0.5f);
             iconRect.pivot = new Vector2(0.5f, 0.5f);
@@ -125,8 +125,8 @@ namespace RoguelikeMode.Roguelike.UI
 
         public void ShowTab(string id)
         {
-            // Selects without the tap sound, then updates the title for the new tab.
-            if (Tabs != null) Tabs.Select(id, playSound: false);
+            // Selects without notifying onSelect, whose handlers call this, then updates the title.
+            if (Tabs != null) Tabs.Select(id, notify: false);
             RefreshTitle();
         }
 

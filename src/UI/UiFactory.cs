@@ -55,7 +55,7 @@ namespace RoguelikeMode.Roguelike.UI
 
         // One place for the scaler settings every roguelike canvas shares. fitReference keeps the whole reference frame visible on
         // any other aspect ratio; backdropColor wires a raycast-target Backdrop child under the canvas.
-        public static GameObject CreateRootOverlay(string name, int sortingOrder, Color? backdropColor, bool fitReference = false)
+        public static GameObject CreateRootOverlay(string name, int sortingOrder, Color? backdropColor = null, bool fitReference = false)
         {
             var root = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler));
             var canvas = root.GetComponent<Canvas>();
