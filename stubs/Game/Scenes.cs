@@ -247,15 +247,18 @@ public class MainMenuButtons : MonoBehaviour
 {
     public static MainMenuButtons Instance;
     public GameObject Group;
-    public bool IsOpen => Group != null && Group.activeSelf;
+    public bool IsOpen => Group != null && Fade.alpha > 0f;
     public bool NavigationEnabled = true;
     Button[] buttons = new Button[0];
 
     void Awake() { Instance = this; RebuildNavigation(); }
     void OnDestroy() { if (Instance == this) Instance = null; }
 
-    public void Open() { if (Group != null) Group.SetActive(true); }
-    public void Close() { if (Group != null) Group.SetActive(false); }
+    // Closing fades the menu out through its CanvasGroup; its buttons stay in the scene, found by their path.
+    CanvasGroup Fade => Group.GetComponent<CanvasGroup>() ?? Group.AddComponent<CanvasGroup>();
+    public void Open() { if (Group != null) Show(true); }
+    public void Close() { if (Group != null) Show(false); }
+    void Show(bool on) { CanvasGroup g = Fade; g.alpha = on ? 1f : 0f; g.interactable = g.blocksRaycasts = on; }
     public void EnableNavigation() { NavigationEnabled = true; }
     public void DisableNavigation() { NavigationEnabled = false; }
 

@@ -109,6 +109,9 @@ namespace Landfall.TABS
         public float immunityForSeconds;
         public float lifeTime;
 
+        // The maximum is taken from the health the unit starts with, so spawn-time scaling sets both.
+        void Start() { maxHealth = health; }
+
         void Update()
         {
             lifeTime += Time.deltaTime;

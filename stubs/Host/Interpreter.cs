@@ -1,6 +1,6 @@
 /*
  * Stand-in for the player's screen, mouse and keyboard: runs the program's commands (ui, click, rclick,
- * hover, type, back, wait, place, fight, quit) against the engine stand-in, sending the pointer events
+ * hover, type, scroll, back, wait, place, fight, quit) against the engine stand-in, sending the pointer events
  * that the engine's event system would send, and runs frames after each so that screens move on.
  */
 using System;
@@ -8,7 +8,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using RoguelikeMode.Roguelike.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -56,6 +58,7 @@ namespace Host
                     case "rclick": Click(Find(arg), PointerEventData.InputButton.Right, 1); break;
                     case "hover": Hover(arg); break;
                     case "type": Type(arg); break;
+                    case "scroll": Scroll(arg); break;
                     case "back": Back(); break;
                     case "wait": RunFor(float.Parse(arg, CultureInfo.InvariantCulture)); break;
                     case "place": Place(arg); break;
@@ -102,7 +105,8 @@ namespace Host
         private static void Walk(Transform t, List<GameObject> found, List<string> lines, HashSet<TMP_Text> labels)
         {
             GameObject go = t.gameObject;
-            if (!go.activeInHierarchy) return;
+            CanvasGroup group = go.GetComponent<CanvasGroup>();
+            if (!go.activeInHierarchy || (group != null && group.enabled && group.alpha <= 0f)) return;
             if (IsElement(go))
             {
                 found.Add(go);
@@ -136,9 +140,12 @@ namespace Host
             return true;
         }
 
-        // The element's first non-empty text below it, else its object's name.
+        // The element's first non-empty text below it, else its object's name; a card drawn by a rig
+        // onto a texture shows its rig's texts instead.
         private static string Label(GameObject go, HashSet<TMP_Text> labels)
         {
+            string face = RigTexts(go, labels);
+            if (face != null) return face;
             foreach (TMP_Text text in go.GetComponentsInChildren<TMP_Text>())
             {
                 string shown = text.enabled ? Clean(text.text) : "";
@@ -147,6 +154,23 @@ namespace Host
                 return shown;
             }
             return go.name;
+        }
+
+        // The texts a view's preview rig shows: active, not faded out, and facing its camera, which looks along +Z.
+        private static string RigTexts(GameObject go, HashSet<TMP_Text> labels)
+        {
+            foreach (Component c in go.GetComponents<Component>())
+                for (Type t = c?.GetType(); t != null; t = t.BaseType)
+                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        if (!(f.GetValue(c) is PreviewRig rig) || rig.Root == null) continue;
+                        TMP_Text[] all = rig.Root.GetComponentsInChildren<TMP_Text>();
+                        if (labels != null) labels.UnionWith(all);
+                        string[] texts = all.Where(x => x.enabled && x.color.a > 0.01f && Vector3.Dot(x.transform.forward, Vector3.forward) > 0f)
+                            .Select(x => Clean(x.text)).Where(x => x.Length > 0).ToArray();
+                        return texts.Length > 0 ? string.Join(" | ", texts) : null;
+                    }
+            return null;
         }
 
         private static string Clean(string text) =>
@@ -250,6 +274,23 @@ namespace Host
             if (field == null) throw new CommandError("'" + Label(target, null) + "' is no input field.");
             MoveTo(target);
             field.EndEdit(arg.Substring(space + 1));
+            RunFor(SettleSeconds);
+        }
+
+        // scroll <n|text> <ticks>: turns the mouse wheel over an element, one detent a frame; positive scrolls down.
+        private void Scroll(string arg)
+        {
+            int space = arg.LastIndexOf(' ');
+            if (space < 0 || !int.TryParse(arg.Substring(space + 1), out int ticks)) throw new CommandError("Usage: scroll <n|text> <ticks>");
+            GameObject target = Find(arg.Substring(0, space).Trim());
+            MoveTo(target);
+            for (int i = 0; i < Math.Abs(ticks); i++)
+            {
+                PointerEventData wheel = Pointer(PointerEventData.InputButton.Left);
+                wheel.scrollDelta = new Vector2(0f, -Math.Sign(ticks));
+                Send<IScrollHandler>(target, h => h.OnScroll(wheel));
+                EngineHost.RunFrame(Step);
+            }
             RunFor(SettleSeconds);
         }
 

@@ -61,10 +61,13 @@ namespace UnityEngine
             go.sceneData = null;
         }
 
-        // One frame: time, input, FixedUpdate steps, Start, Update, coroutines, LateUpdate, end-of-frame coroutines, destroys.
+        // One frame: destroys asked for between frames, time, input, FixedUpdate steps, Start, Update, coroutines, LateUpdate,
+        // end-of-frame coroutines, destroys.
         public static void RunFrame(float dt)
         {
             if (quitDone) return;
+            // What the host did between frames (clicks, typing) counts as the end of the previous frame.
+            FlushDestroys();
             Time.Advance(dt);
             Input.before = Input.now; Input.now = new HashSet<KeyCode>(held);
             Input.scroll = new Vector2(0f, MouseScroll); MouseScroll = 0f;
@@ -85,8 +88,7 @@ namespace UnityEngine
             RunCoroutines(false);
             foreach (var b in list) if (Running(b) && b.started) Call(b, "LateUpdate");
             RunCoroutines(true);
-            foreach (var o in pendingDestroy.ToArray())
-                if (o.destroyed || o.destroyAt <= Time.time) { pendingDestroy.Remove(o); Object.DestroyImmediate(o); }
+            FlushDestroys();
             if (quitPending)
             {
                 quitPending = false; quitDone = true;
@@ -96,6 +98,12 @@ namespace UnityEngine
             behaviours.RemoveAll(b => b.destroyed);
             coroutines.RemoveAll(c => c.done);
             Object.all.RemoveAll(o => o.destroyed);
+        }
+
+        static void FlushDestroys()
+        {
+            foreach (var o in pendingDestroy.ToArray())
+                if (o.destroyed || o.destroyAt <= Time.time) { pendingDestroy.Remove(o); Object.DestroyImmediate(o); }
         }
 
         static bool Running(Behaviour b) => !b.destroyed && b.awoken && b.isActiveAndEnabled;

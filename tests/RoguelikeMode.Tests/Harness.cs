@@ -5,6 +5,7 @@
  */
 using System;
 using System.IO;
+using System.Reflection;
 using Host;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -39,14 +40,26 @@ namespace RoguelikeMode.Tests
             }
             else
             {
-                // A new folder without restarting the engine, whose reset would end the mod's objects.
-                typeof(Application).GetProperty("persistentDataPath").SetValue(null, DataDir);
-                SceneManager.LoadScene("MainMenu");
-                Interpreter.RunFor(Interpreter.SettleSeconds);
+                Restart(DataDir);
             }
             Console.SetOut(output);
             Console.SetError(output);
             Player = new Interpreter(output);
+        }
+
+        // Stands in for quitting and starting the program again on a data folder: the engine keeps
+        // running (a reset would end the mod's objects), the mod forgets the files it has loaded and
+        // reads them again, as its start does, and the main menu loads.
+        public static void Restart(string dataDir)
+        {
+            typeof(Application).GetProperty("persistentDataPath").SetValue(null, dataDir);
+            foreach (Type store in new[] { typeof(RoguelikeMode.Roguelike.CollectionStore), typeof(RoguelikeMode.Roguelike.ConfigStore) })
+            {
+                store.GetField("data", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
+            RoguelikeMode.Roguelike.RoguelikeFlow.Initialize();
+            SceneManager.LoadScene("MainMenu");
+            Interpreter.RunFor(Interpreter.SettleSeconds);
         }
 
         // Runs one command and returns what it wrote.

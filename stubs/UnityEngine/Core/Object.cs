@@ -11,7 +11,6 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1 }
 
-
     public class Object
     {
         static int nextId;
@@ -43,8 +42,7 @@ namespace UnityEngine
             obj.destroyAt = Time.time + t;
             if (!EngineHost.pendingDestroy.Contains(obj)) EngineHost.pendingDestroy.Add(obj);
         }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (!obj) return;
             if (obj is GameObject go) go.DestroyHierarchy();
@@ -170,11 +168,11 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
-        public GameObject(string name, params Type[] components) : this(name, components != null && components.Contains(typeof(RectTransform)), true)
+        public GameObject(string name, params Type[] components) : this(name, components != null && components.Contains(typeof(RectTransform)))
         {
             if (components != null) foreach (var t in components) if (t != typeof(RectTransform) && t != typeof(Transform)) AddComponent(t);
         }
-        GameObject(string name, bool rect, bool register)
+        GameObject(string name, bool rect)
         {
             base.name = name;
             sceneData = SceneManager.activeScene;
@@ -222,7 +220,7 @@ namespace UnityEngine
             }
             if (type.IsAbstract || !typeof(Component).IsAssignableFrom(type)) throw new ArgumentException("AddComponent asks for a non-component type " + type);
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 }) if (need != null && GetComponent(need) == null) AddComponent(need);
+                foreach (var need in new[] { r.m_Type0, r.m_Type1 }) if (need != null && GetComponent(need) == null) AddComponent(need);
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             if (c is Behaviour b && activeInHierarchy) b.Activate();
@@ -238,7 +236,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -246,11 +243,8 @@ namespace UnityEngine
         public Component GetComponentInChildren(Type type, bool includeInactive) => Below(includeInactive).SelectMany(g => g.GetComponents(type)).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInParent(Type type) => Above(false).SelectMany(g => g.GetComponents(type)).FirstOrDefault();
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => Above(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         // This object and its descendants, depth first; inactive ones (and all below them) only when asked.
@@ -278,7 +272,7 @@ namespace UnityEngine
 
         internal static GameObject CloneShell(GameObject src, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(src.name, src.tr is RectTransform, true) { selfActive = src.selfActive, layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
+            var g = new GameObject(src.name, src.tr is RectTransform) { selfActive = src.selfActive, layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
             map[src] = g; map[src.tr] = g.tr;
             g.tr.CopyLocal(src.tr);
             foreach (var c in src.components)
@@ -324,17 +318,13 @@ namespace UnityEngine
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => go.GetComponents(results);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public Component GetComponentInChildren(Type type) => go.GetComponentInChildren(type);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => go.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => go.GetComponentsInParent<T>(includeInactive);
 
         internal void DestroyComponent()
         {
@@ -385,7 +375,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             if (!gameObject.activeInHierarchy)
             {
-                Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!");
+                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
                 return null;
             }
             var co = new Coroutine { owner = this, routine = routine };
@@ -394,12 +384,9 @@ namespace UnityEngine
             co.Step();
             return co;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)EngineHost.Find(GetType(), methodName).Invoke(this, null));
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.owner == this) routine.Stop(); }
         public void StopCoroutine(IEnumerator routine) { foreach (var co in EngineHost.coroutines.ToArray()) if (co.owner == this && co.routine == routine) co.Stop(); }
         public void StopAllCoroutines() { foreach (var co in EngineHost.coroutines.ToArray()) if (co.owner == this) co.Stop(); }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -412,10 +399,9 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0, m_Type1;
         public RequireComponent(Type t) { m_Type0 = t; }
         public RequireComponent(Type t, Type t2) { m_Type0 = t; m_Type1 = t2; }
-        public RequireComponent(Type t, Type t2, Type t3) { m_Type0 = t; m_Type1 = t2; m_Type2 = t3; }
     }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }

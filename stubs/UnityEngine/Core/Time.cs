@@ -34,7 +34,7 @@ namespace UnityEngine
         public static string persistentDataPath { get; internal set; } = "";
         public static string unityVersion => "2019.4.0f1";
         public static bool isPlaying => true;
-        public static void Quit() => EngineHost.QuitRequested = true;
+        public static void Quit() => EngineHost.Quit();
     }
 
     public static class Screen

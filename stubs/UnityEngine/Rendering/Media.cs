@@ -43,11 +43,14 @@ namespace UnityEngine
             return loaded[key] = asset;
         }
 
-        /* A prefab in no scene: one renderer drawing a unit quad with a blank material. */
+        /* A prefab in no scene: one renderer drawing a unit cube with a blank material, so that it has a size
+           whichever way a model is turned (a card lies flat until its pose stands it up). */
         static GameObject BlankModel(string name)
         {
             var go = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer)) { sceneData = null };
-            var mesh = new Mesh { name = name, vertices = new[] { new Vector3(-0.5f, -0.5f), new Vector3(-0.5f, 0.5f), new Vector3(0.5f, 0.5f), new Vector3(0.5f, -0.5f) }, triangles = new[] { 0, 1, 2, 0, 2, 3 } };
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, (i >> 2) - 0.5f);
+            var mesh = new Mesh { name = name, vertices = corners, triangles = new[] { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5 } };
             go.GetComponent<MeshFilter>().sharedMesh = mesh;
             go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
             return go;

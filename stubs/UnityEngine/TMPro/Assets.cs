@@ -73,6 +73,8 @@ namespace TMPro
         {
             value = input ?? "";
             if (textComponent != null) textComponent.text = value;
+            // The placeholder shows only while the field is empty.
+            if (placeholder != null) placeholder.enabled = value.Length == 0;
         }
 
         /* The host's typing: the value replaces the text character by character through the content
