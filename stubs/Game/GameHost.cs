@@ -60,11 +60,13 @@ public static class GameHost
         ServiceLocator.GetService<GameStateManager>()?.EnterBattleState();
     }
 
-    // Points the brush at a unit on the field, as the mouse does.
+    // Points the brush at a unit on the field, as the mouse does; the name may lead with the team as ui lists it
+    // ("Blue Gleaner"), which tells it from a roster button of the same name.
     public static bool HoverUnit(string unitName)
     {
         BaseGameMode mode = Mode;
-        Unit unit = mode?.Units.FirstOrDefault(u => u != null && !u.data.Dead && Matches(u.unitBlueprint, unitName));
+        Unit unit = mode?.Units.FirstOrDefault(u => u != null && !u.data.Dead && (Matches(u.unitBlueprint, unitName)
+            || unitName.StartsWith(u.Team + " ", StringComparison.OrdinalIgnoreCase) && Matches(u.unitBlueprint, unitName.Substring(u.Team.ToString().Length + 1))));
         if (mode != null) mode.Brush.HoveredUnit = unit != null ? unit.gameObject : null;
         return unit != null;
     }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the player's screen, mouse and keyboard: runs the program's commands (ui, click, rclick,
- * hover, type, scroll, back, wait, place, fight, quit) against the engine stand-in, sending the pointer events
+ * hover, type, scroll, back, key, wait, place, fight, quit) against the engine stand-in, sending the pointer events
  * that the engine's event system would send, and runs frames after each so that screens move on.
  */
 using System;
@@ -60,6 +60,7 @@ namespace Host
                     case "type": Type(arg); break;
                     case "scroll": Scroll(arg); break;
                     case "back": Back(); break;
+                    case "key": Press(arg); break;
                     case "wait": RunFor(float.Parse(arg, CultureInfo.InvariantCulture)); break;
                     case "place": Place(arg); break;
                     case "fight": Fight(); break;
@@ -300,6 +301,16 @@ namespace Host
             EngineHost.SetKey(KeyCode.Escape, true);
             EngineHost.RunFrame(Step);
             EngineHost.SetKey(KeyCode.Escape, false);
+            RunFor(SettleSeconds);
+        }
+
+        // key <name>: a key of the keyboard (by its KeyCode name, e.g. RightArrow), held for one frame.
+        private static void Press(string arg)
+        {
+            if (!Enum.TryParse(arg, true, out KeyCode key)) throw new CommandError("No key '" + arg + "'.");
+            EngineHost.SetKey(key, true);
+            EngineHost.RunFrame(Step);
+            EngineHost.SetKey(key, false);
             RunFor(SettleSeconds);
         }
 
