@@ -201,7 +201,6 @@ namespace TFBGames
 {
     public struct UnitPoolInfo
     {
-        public int poolIndex;
     }
 }
 

@@ -43,8 +43,6 @@ namespace UnityEngine
 
         public static void SetMouseButton(int button, bool down) => SetKey(KeyCode.Mouse0 + button, down);
         public static void SetKey(KeyCode key, bool down) { if (down) held.Add(key); else held.Remove(key); }
-        // Sends OnApplicationFocus(focused) to the active behaviours.
-        public static void SetFocus(bool focused) { foreach (var b in behaviours.ToArray()) if (Running(b)) Call(b, "OnApplicationFocus", focused); }
         // Quits as closing the window does: the next RunFrame ends with OnApplicationQuit on the active behaviours and
         // then destroys every object.
         public static void Quit() { quitPending = true; QuitRequested = true; }

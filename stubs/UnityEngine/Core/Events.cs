@@ -25,7 +25,6 @@ namespace UnityEngine.Events
         public int GetPersistentEventCount() => persistent.Count;
         public void SetPersistentListenerState(int index, UnityEventCallState state) => states[index] = state;
         public void RemoveAllListeners() => runtime.Clear();
-        protected void AddPersistent(Delegate call) { persistent.Add(call); states.Add(UnityEventCallState.RuntimeOnly); }
         protected void Add(Delegate call) => runtime.Add(call);
         protected void Remove(Delegate call) => runtime.Remove(call);
         protected void Raise(params object[] args)
@@ -46,7 +45,6 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) => Add(call);
         public void RemoveListener(UnityAction call) => Remove(call);
-        public void AddPersistentListener(UnityAction call) => AddPersistent(call);
         public void Invoke() => Raise();
     }
     [Serializable]
@@ -54,7 +52,6 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
         public void RemoveListener(UnityAction<T0> call) => Remove(call);
-        public void AddPersistentListener(UnityAction<T0> call) => AddPersistent(call);
         public void Invoke(T0 arg0) => Raise(arg0);
     }
     [Serializable]

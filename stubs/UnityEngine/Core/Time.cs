@@ -64,10 +64,8 @@ namespace UnityEngine
         public static bool mousePresent => true;
         public static bool GetMouseButton(int button) => now.Contains(Mouse(button));
         public static bool GetMouseButtonDown(int button) => now.Contains(Mouse(button)) && !before.Contains(Mouse(button));
-        public static bool GetMouseButtonUp(int button) => !now.Contains(Mouse(button)) && before.Contains(Mouse(button));
         public static bool GetKey(KeyCode key) => now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => now.Contains(key) && !before.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !now.Contains(key) && before.Contains(key);
     }
 
     public static class Debug

@@ -19,7 +19,6 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
         public Transform parent { get => parentTr; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentTr != null) t = t.parentTr; return t; } }
         public int childCount => children.Count;
@@ -53,7 +52,6 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
         public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp); }
@@ -116,7 +114,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
         public enum Edge { Left, Right, Top, Bottom }
         Vector2 anchorMinV = new Vector2(0.5f, 0.5f), anchorMaxV = new Vector2(0.5f, 0.5f), pivotV = new Vector2(0.5f, 0.5f);
         Vector2 anchoredPos, size = new Vector2(100f, 100f);
@@ -160,11 +157,6 @@ namespace UnityEngine
                 return new Vector3(a.x, a.y, localPos.z);
             }
             set { anchoredPos = (Vector2)value - AnchorReference; localPos.z = value.z; }
-        }
-        public void SetSizeWithCurrentAnchors(Axis axis, float value)
-        {
-            int i = (int)axis;
-            size[i] = value - ParentRect.size[i] * (anchorMaxV[i] - anchorMinV[i]);
         }
         public void GetWorldCorners(Vector3[] corners)
         {
