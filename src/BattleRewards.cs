@@ -1,6 +1,6 @@
 /*
  * Tallies the gold a run battle earns from kills. A golden kill, an enemy with the Golden modifier
- * dying or a player unit with it landing a kill, pays the Crown-scaled golden reward at once, and
+ * dying or a player unit with it landing a kill, adds the Crown-scaled golden reward to the tally, and
  * each enemy killed by a unit of a faction holding MIDAS adds that faction's per-kill gold, scaled
  * as one grouped gain. Deaths and kills are passed on to the modifiers' death and kill effects.
  * Settle pays the tally into the run after a win; BattleStats.Reset clears it for each battle.

@@ -60,6 +60,7 @@ namespace RoguelikeMode.Roguelike
 
     public class SelectUnitEvent : CardSelectEvent
     {
+        public bool TimeBonus;
         public override RoguelikeEventType Type { get { return RoguelikeEventType.SelectUnit; } }
     }
 

@@ -1,5 +1,5 @@
 /*
- * Finds the game's own weapon and projectile prefabs in the content database by their entity
+ * Finds the game's own weapon and projectile prefabs in the content database by their GameObject
  * names, for item cards whose bundle holds no model. A name that matches nothing gives null.
  */
 using System.Linq;

@@ -392,6 +392,12 @@ namespace RoguelikeMode.Roguelike.UI
             SelectUnitEvent unit = ev as SelectUnitEvent;
             if (unit != null)
             {
+                if (unit.TimeBonus)
+                {
+                    SetChest(step);
+                    return step;
+                }
+
                 step.Kind = (past && unit.ChosenId == "FORFEIT") ? "forfeit" : "unit";
                 step.IconName = "PEASANT";
                 step.Loader = unitLoader;

@@ -47,7 +47,7 @@ namespace RoguelikeMode.Tests
         [Fact]
         public void BattleLoadsTheRunsRosterBudgetEffectsAndModifiers()
         {
-            int reported = Landfall.TABS.TABSAnalytics.BattlesReported, unlocked = Achievements();
+            int reported = Landfall.TABS.TABSAnalytics.BattlesReported;
             // Seed 4 rolls Metal on the Apple Tosser and Blessed on the Banjo Bard; crown 6 adds 10% enemy health.
             Harness game = RunAtBattle(false, "PendingLevelId=\"0:3001\";UnitCounts={\"0:2001\":3,\"0:2002\":2};Money=500;"
                 + "Seed=4;Tuning.GoldenEnemyChance=1.0;CrownLevel=6;Items=[\"apple\"];FactionBonuses=["
@@ -68,14 +68,13 @@ namespace RoguelikeMode.Tests
             Assert.Contains("unit: Red Gleaner 89/89", field);
 
             // The Gleaners win; the game would report the battle and unlock an achievement.
+            foreach (var service in UnityEngine.Object.FindObjectsOfType<Landfall.TABS.AchievementService>()) service.Unlocked.Clear();
             Assert.Contains("Blue Banjo Bard dead", game.Run("fight"));
             Assert.Contains("Crowd bonus applied to 3 unit(s).", game.Output);
             Assert.NotNull(GameObject.Find("RoguelikeTimerHud"));
             Assert.Equal(reported, Landfall.TABS.TABSAnalytics.BattlesReported);
-            Assert.Equal(unlocked, Achievements());
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<Landfall.TABS.AchievementService>().SelectMany(a => a.Unlocked));
         }
-
-        static int Achievements() => UnityEngine.Object.FindObjectsOfType<Landfall.TABS.AchievementService>().Sum(a => a.Unlocked.Count);
 
         [Fact]
         public void WonBattleShowsTheRecapPaysItsGoldAndMovesOn()

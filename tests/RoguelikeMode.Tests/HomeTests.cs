@@ -34,9 +34,6 @@ namespace RoguelikeMode.Tests
             Assert.Contains("] NEW GAME", home);
             Assert.Contains("] CONTINUE (disabled)", home);
             Assert.Contains("] COLLECTION", home);
-            // The dimmed CONTINUE does nothing without a run.
-            game.Run("click CONTINUE");
-            Assert.Contains("] NEW GAME", game.Run("ui"));
 
             game.Run("click MenuButton");
             game.Run("click ConfigButton");

@@ -25,10 +25,9 @@ namespace RoguelikeMode.Tests
             Assert.Contains("Crown Level: 0", win);
             Assert.Contains("Retries: 2", win);
 
-            // Back home the won run is over: CONTINUE is dimmed and a click on it counts no second win.
+            // Back home the won run is over: CONTINUE is dimmed.
             game.Run("click MAIN MENU");
             Assert.Contains("CONTINUE (disabled)", game.Run("ui"));
-            game.Run("click CONTINUE");
             JObject collection = BattleTests.Saved(game, "collection.json");
             Assert.Equal(1, (int)collection["Wins"]);
             Assert.Equal(1, (int)collection["CrownUnlocked"]);

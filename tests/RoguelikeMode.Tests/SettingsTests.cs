@@ -1,6 +1,6 @@
 /* Job 13 of the program: the settings screen clamps a typed value and saves it to config.json, refuses a
-   non-number, resets an entry, a section and a category, sets the starting loadout with the grid's [-] and [+],
-   and the next new run starts with what it holds. */
+   non-number, resets an entry, a section and a category, and sets the starting loadout with the grid's [-]
+   and [+]; HomeTests starts a new run from what config.json holds. */
 using System.IO;
 using Xunit;
 
@@ -9,7 +9,7 @@ namespace RoguelikeMode.Tests
     public class SettingsTests
     {
         [Fact]
-        public void SettingsAreClampedSavedResetAndUsedByTheNextRun()
+        public void SettingsAreClampedSavedAndReset()
         {
             Harness game = new Harness();
             string config = Path.Combine(game.DataDir, "RoguelikeMode", "config.json");
@@ -46,15 +46,9 @@ namespace RoguelikeMode.Tests
             Assert.Matches(@"\] Gleaner \| 60\n\[\d+\] -\n\[\d+\] \+\n\[\d+\] 1\n", game.Run("ui"));
             game.Run("click STARTING ITEMS");
             game.Run("click Plus_item_bomb");
-            Assert.Contains("\"0:2003\": 99", File.ReadAllText(config));
-
-            game.Run("back");
-            string run = game.Run("click CUSTOM RUN");
-            Assert.Contains("New run starts with 101 configured unit(s).", run);
-            Assert.Contains("Item granted: bomb (now x1)", run);
-            string session = File.ReadAllText(Path.Combine(game.DataDir, "RoguelikeMode", "session.json"));
-            Assert.Contains("\"Money\": 5000,", session);
-            Assert.Matches("\"0:2001\": 1,\\s*\"0:2002\": 1,\\s*\"0:2003\": 99", session);
+            string saved = File.ReadAllText(config);
+            Assert.Matches("\"0:2001\": 1,\\s*\"0:2002\": 1,\\s*\"0:2003\": 99", saved);
+            Assert.Contains("\"bomb\": 1", saved);
         }
     }
 }

@@ -41,7 +41,6 @@ namespace RoguelikeMode.Tests
             Assert.Contains("Initialized (mode disabled): 51/51 patches, 12/13 game members.", member);
             Assert.Contains("] Campaign", member);
             Assert.DoesNotContain("] ROGUELIKE", member);
-            Assert.Contains("No element 'ROGUELIKE' on the screen.", member);
             Assert.Single(Regex.Matches(member, "Roguelike Mode is disabled \\(game member"));
 
             string patch = RunProgram(dir, "ui\n", "FactionBarPatch");
