@@ -1,6 +1,6 @@
 /* Stand-in for the game: its content database (DM.ContentDatabase and LandfallContentDatabase), database ids and
    entities, factions, campaigns and campaign levels, the Localizer, and the small content built here: four playable
-   factions of four units each, their weapons and projectiles, and a campaign of 24 levels. */
+   factions of four units each, three of one unit each, their weapons and projectiles, and a campaign of 24 levels. */
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,11 +75,12 @@ namespace Landfall.TABS
 
         public DatabaseEntity Entity => entity;
 
+        // A level allows the units of its factions and the units it lists besides.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool IsAllowed(UnitBlueprint unit)
         {
             if (unit == null) return false;
-            if (AllowedUnits != null && AllowedUnits.Length > 0) return AllowedUnits.Contains(unit);
+            if (AllowedUnits != null && AllowedUnits.Contains(unit)) return true;
             return AllowedFactions == null || AllowedFactions.Any(f => f != null && f.Units.Contains(unit));
         }
     }
@@ -165,10 +166,18 @@ namespace Landfall.TABS
                 MakeUnit("UNIT_SHERIFF", "Sheriff", 300, 120f, Ranged("Glock 18", "Bullet", 60f)),
                 MakeUnit("UNIT_BOMBARDIER", "Bombardier", 650, 220f, Ranged("Bomb Throw", "Bomb", 120f)),
             };
-            harvest.Units.Concat(garrison.Units).Concat(frost.Units).Concat(deputies.Units).ToList().ForEach(Units.Add);
+            // Three smaller factions under the names the mod looks up for its icons; two of them are special factions.
+            Faction medieval = MakeFaction("FACTION_MEDIEVAL", "Medieval", 4, new Color(0.6f, 0.4f, 0.3f));
+            Faction legacy = MakeFaction("FACTION_LEGACY", "Legacy", 5, new Color(0.4f, 0.6f, 0.4f));
+            Faction secret = MakeFaction("FACTION_SECRET", "Secret", 6, new Color(0.3f, 0.2f, 0.4f));
+            medieval.Units = new[] { MakeUnit("UNIT_PEASANT", "Peasant", 40, 50f, Melee("Pitchfork", 0f)) };
+            legacy.Units = new[] { MakeUnit("UNIT_POTIONSELLER", "Potion Seller", 150, 90f, Ranged("Potion Throw", "Potion", 30f)) };
+            secret.Units = new[] { MakeUnit("UNIT_HERMIT", "Hermit", 350, 200f, Melee("Lantern", 28f)) };
+            harvest.Units.Concat(garrison.Units).Concat(frost.Units).Concat(deputies.Units)
+                .Concat(medieval.Units).Concat(legacy.Units).Concat(secret.Units).ToList().ForEach(Units.Add);
 
-            // A campaign of 24 levels: enemy armies of one faction that grow with the budget.
-            Faction[] all = Factions.ToArray();
+            // A campaign of 24 levels: enemy armies of one of the four main factions that grow with the budget.
+            Faction[] all = { harvest, garrison, frost, deputies };
             var levels = new List<TABSCampaignLevelAsset>();
             for (int i = 1; i <= 24; i++)
             {

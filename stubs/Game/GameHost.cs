@@ -54,20 +54,34 @@ public static class GameHost
         return placed > 0;
     }
 
+    // Takes back up to count of the player's placed units, the last placed first, as a click on a placed unit does.
+    public static bool UnplaceUnit(string unitName, int count, out string message)
+    {
+        BaseGameMode mode = Mode;
+        if (mode == null || !InPlacement) { message = "No battle is in its placement phase."; return false; }
+        List<Unit> mine = mode.Units.Where(u => u != null && u.Team == Team.Red && !u.CampaignUnit && Matches(u.unitBlueprint, unitName)).ToList();
+        if (mine.Count == 0) { message = "No placed unit is called " + unitName + "."; return false; }
+        int taken = Math.Min(count, mine.Count);
+        for (int i = 0; i < taken; i++) mode.Brush.RemoveUnitInternal(mine[mine.Count - 1 - i]);
+        message = "Took back " + taken + " " + Localizer.GetSinglePhrase(mine[0].unitBlueprint.Name) + "; money " + Budget + "/" + BudgetTotal + ".";
+        return true;
+    }
+
     // What the start button does.
     public static void StartBattle()
     {
         ServiceLocator.GetService<GameStateManager>()?.EnterBattleState();
     }
 
-    // Points the brush at a unit on the field, as the mouse does; the name may lead with the team as ui lists it
-    // ("Blue Gleaner"), which tells it from a roster button of the same name.
+    // Moves the pointer onto a unit on the field and points the brush at it, as the mouse does; the name may lead
+    // with the team as ui lists it ("Blue Gleaner"), which tells it from a roster button of the same name.
     public static bool HoverUnit(string unitName)
     {
         BaseGameMode mode = Mode;
         Unit unit = mode?.Units.FirstOrDefault(u => u != null && !u.data.Dead && (Matches(u.unitBlueprint, unitName)
             || unitName.StartsWith(u.Team + " ", StringComparison.OrdinalIgnoreCase) && Matches(u.unitBlueprint, unitName.Substring(u.Team.ToString().Length + 1))));
         if (mode != null) mode.Brush.HoveredUnit = unit != null ? unit.gameObject : null;
+        if (unit != null && Camera.main != null) EngineHost.MousePosition = Camera.main.WorldToScreenPoint(unit.transform.position);
         return unit != null;
     }
 

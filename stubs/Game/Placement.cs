@@ -180,14 +180,12 @@ namespace Landfall.TABS
 
         void Start() { if (FactionBar != null) FactionBar.Spawn(); }
 
-        // Lists the faction's units the level allows, then draws each listed one.
+        // Lists every unit of the faction, then draws each listed one.
         public void DrawFaction(Faction faction)
         {
             unitLayoutGroup.Clear();
             m_unitIDs.Clear();
-            TABSCampaignLevelAsset level = CampaignPlayerDataHolder.CurrentLevel;
-            foreach (UnitBlueprint unit in faction.Units)
-                if (level == null || level.IsAllowed(unit)) m_unitIDs.Add(unit.Entity.GUID);
+            foreach (UnitBlueprint unit in faction.Units) m_unitIDs.Add(unit.Entity.GUID);
             foreach (DatabaseID id in m_unitIDs.ToArray()) DrawFactionUnit(DM.ContentDatabase.Instance().GetUnitBlueprint(id));
         }
 
@@ -198,11 +196,7 @@ namespace Landfall.TABS
     public class PlacementFactionBar : MonoBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Spawn()
-        {
-            TABSCampaignLevelAsset level = CampaignPlayerDataHolder.CurrentLevel;
-            Spawn(level != null && level.AllowedFactions != null ? level.AllowedFactions : GameContent.Factions.ToArray(), true);
-        }
+        public void Spawn() { Spawn(GameContent.Factions.ToArray(), true); }
 
         // One button per faction; the first faction's units are drawn.
         public void Spawn(Faction[] factions, bool animate)

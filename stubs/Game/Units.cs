@@ -31,6 +31,7 @@ namespace Landfall.TABS
         public uint GetUnitCost(bool real = true) => (uint)Mathf.Max(0, unitCost);
 
         // Builds the unit in the scene: root with Unit, data and health, a rig, a coloured body and its weapons.
+        // The size scales the body, and the health by its square.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Spawn(Vector3 position, Quaternion rotation, Team team, out Unit unitToSpawn, float sentSizeMulti, bool campaignUnit, bool playerPlaced, int layoutIndex, TFBGames.UnitPoolInfo? poolInfo)
         {
@@ -44,7 +45,7 @@ namespace Landfall.TABS
             unit.CampaignUnit = campaignUnit;
             DataHandler data = go.AddComponent<DataHandler>();
             data.unit = unit;
-            data.health = data.maxHealth = health;
+            data.health = data.maxHealth = health * sentSizeMulti * sentSizeMulti;
             data.mainRig = new GameObject("Rig", typeof(Rigidbody)).GetComponent<Rigidbody>();
             data.mainRig.transform.SetParent(go.transform, false);
             data.head = new GameObject("Head").transform;

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the player's screen, mouse and keyboard: runs the program's commands (ui, click, rclick,
- * hover, type, scroll, back, key, wait, place, fight, quit) against the engine stand-in, sending the pointer events
+ * hover, type, scroll, back, key, wait, place, unplace, fight, quit) against the engine stand-in, sending the pointer events
  * that the engine's event system would send, and runs frames after each so that screens move on.
  */
 using System;
@@ -62,7 +62,8 @@ namespace Host
                     case "back": Back(); break;
                     case "key": Press(arg); break;
                     case "wait": RunFor(float.Parse(arg, CultureInfo.InvariantCulture)); break;
-                    case "place": Place(arg); break;
+                    case "place": Place(arg, true); break;
+                    case "unplace": Place(arg, false); break;
                     case "fight": Fight(); break;
                     case "quit": Quit(); break;
                     default: output.WriteLine("Unknown command: " + command); break;
@@ -124,11 +125,10 @@ namespace Host
             for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), found, lines, labels);
         }
 
-        // A pointer target that an enclosing CanvasGroup does not shut off.
+        // A pointer or wheel target that an enclosing CanvasGroup does not shut off.
         private static bool IsElement(GameObject go)
         {
-            bool handler = go.GetComponents<Component>().Any(c => c is Behaviour b && b.enabled &&
-                (c is IPointerClickHandler || c is IPointerDownHandler || c is IPointerEnterHandler || c is TMP_InputField));
+            bool handler = !WheelOnly(go) || go.GetComponents<Component>().Any(c => c is Behaviour b && b.enabled && c is IScrollHandler);
             if (!handler) return false;
             bool selectable = go.GetComponent<Selectable>() != null;
             for (Transform p = go.transform; p != null; p = p.parent)
@@ -141,10 +141,16 @@ namespace Host
             return true;
         }
 
+        // Whether nothing on the object takes the pointer but the wheel (or nothing at all).
+        private static bool WheelOnly(GameObject go) => !go.GetComponents<Component>().Any(c => c is Behaviour b && b.enabled &&
+            (c is IPointerClickHandler || c is IPointerDownHandler || c is IPointerEnterHandler || c is TMP_InputField));
+
         // The element's first non-empty text below it, else its object's name; a card drawn by a rig
-        // onto a texture shows its rig's texts instead.
+        // onto a texture shows its rig's texts instead. A panel that takes only the wheel is named by its
+        // object, as the texts below it belong to what it holds.
         private static string Label(GameObject go, HashSet<TMP_Text> labels)
         {
+            if (WheelOnly(go)) return go.name;
             string face = RigTexts(go, labels);
             if (face != null) return face;
             foreach (TMP_Text text in go.GetComponentsInChildren<TMP_Text>())
@@ -236,8 +242,15 @@ namespace Host
             // Off the screen's elements, the pointer may rest on a unit of the battle.
             GameObject target = int.TryParse(arg, out _) ? Find(arg) : TryFind(arg);
             if (target != null) MoveTo(target);
-            else if (GameHost.HoverUnit(arg)) MoveTo(null);
-            else throw new CommandError("No element or unit '" + arg + "'.");
+            else
+            {
+                // Onto a unit the pointer first leaves for the empty field, so that a tooltip it rests on lets go.
+                GameHost.HoverUnit("");
+                EngineHost.MousePosition = Vector3.zero;
+                MoveTo(null);
+                RunFor(SettleSeconds);
+                if (!GameHost.HoverUnit(arg)) throw new CommandError("No element or unit '" + arg + "'.");
+            }
             RunFor(SettleSeconds);
         }
 
@@ -290,6 +303,7 @@ namespace Host
                 PointerEventData wheel = Pointer(PointerEventData.InputButton.Left);
                 wheel.scrollDelta = new Vector2(0f, -Math.Sign(ticks));
                 Send<IScrollHandler>(target, h => h.OnScroll(wheel));
+                EngineHost.MouseScroll = wheel.scrollDelta.y;
                 EngineHost.RunFrame(Step);
             }
             RunFor(SettleSeconds);
@@ -314,8 +328,8 @@ namespace Host
             RunFor(SettleSeconds);
         }
 
-        // place <unit> [count]: a last word that is a number is the count.
-        private void Place(string arg)
+        // place|unplace <unit> [count]: a last word that is a number is the count.
+        private void Place(string arg, bool place)
         {
             int space = arg.LastIndexOf(' ');
             int count = 1;
@@ -324,7 +338,9 @@ namespace Host
                 count = n;
                 arg = arg.Substring(0, space).Trim();
             }
-            GameHost.PlaceUnit(arg, count, out string message);
+            string message;
+            if (place) GameHost.PlaceUnit(arg, count, out message);
+            else GameHost.UnplaceUnit(arg, count, out message);
             output.WriteLine(message);
             RunFor(SettleSeconds);
         }

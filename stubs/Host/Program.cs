@@ -36,7 +36,7 @@ namespace Host
             }
             Boot(dataDir);
             Interpreter interpreter = new Interpreter(Console.Out);
-            Console.Out.WriteLine("Data folder: " + dataDir + ". Commands: ui, click, rclick, hover, type, scroll, back, key, wait, place, fight, quit.");
+            Console.Out.WriteLine("Data folder: " + dataDir + ". Commands: ui, click, rclick, hover, type, scroll, back, key, wait, place, unplace, fight, quit.");
             string line;
             while (!interpreter.Finished && (line = Console.ReadLine()) != null)
             {

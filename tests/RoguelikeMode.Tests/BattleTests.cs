@@ -15,7 +15,7 @@ namespace RoguelikeMode.Tests
 {
     public class BattleTests
     {
-        // Harvest: Gleaner 0:2001, Apple Tosser 0:2002; Garrison: Recruit 0:2005, Warden 0:2008.
+        // Harvest: Gleaner 0:2001, Apple Tosser 0:2002, Banjo Bard 0:2003; Garrison: Recruit 0:2005, Warden 0:2008.
         // Level 0:3001 fields an Apple Tosser and a Banjo Bard, level 0:3003 four Frost units.
         // A run on its first (or last) battle with the given session edits (path=json;...), continued.
         internal static Harness RunAtBattle(bool lastBattle, string edits)
@@ -58,9 +58,15 @@ namespace RoguelikeMode.Tests
             Assert.Contains("] Gleaner x3\n54\n", field.Replace("\r", ""));
             Assert.Contains("550 / 550", field);
             Assert.DoesNotContain("Map", field);
+            // Only the run's faction and units: no other faction, and no Harvest unit the run lacks.
+            Assert.DoesNotContain("Garrison", field);
+            Assert.DoesNotContain("] Banjo Bard", field);
 
-            Assert.Contains("Warden is not allowed in this battle.", game.Run("place Warden"));
+            Assert.Contains("Banjo Bard is not allowed in this battle.", game.Run("place Banjo Bard"));
             Assert.Contains("Placed 3 Gleaner; money 388/550. No more could be placed", game.Run("place Gleaner 4"));
+            // Taken back, a unit returns its run cost.
+            Assert.Contains("Took back 1 Gleaner; money 442/550.", game.Run("unplace Gleaner"));
+            Assert.Contains("Placed 1 Gleaner; money 388/550.", game.Run("place Gleaner"));
             field = game.Run("hover Blue Banjo Bard") + game.Run("ui");
             Assert.Contains("Blessed", field);
             Assert.Contains("unit: Blue Banjo Bard 176/176", field);

@@ -22,26 +22,26 @@ namespace RoguelikeMode.Tests
             game.Run("click COLLECTION");
 
             string cards = game.Run("ui");
-            // 3 of 16 units, 14 bonuses and 15 modifiers; 1 of 17 items.
+            // 3 of 19 units, 14 bonuses and 15 modifiers; 1 of 17 items.
             Assert.Contains("CARDS - 6%", cards);
-            Assert.Matches(@"\] LEVELS\n\[5\] Haymaker \| 500\n\[6\] Gleaner", cards);
+            Assert.Matches(@"\] Tab_levels\n\[6\] Haymaker \| 500\n\[7\] Gleaner", cards);
             game.Run("click Faction_BONUSES");
-            Assert.Matches(@"\[5\] MIDAS \| Description\n\[6\] DAMAGE( \| Description\n\[\d+\] [A-Z ]+){12} \| Description\n", game.Run("ui"));
+            Assert.Matches(@"\[6\] MIDAS \| Description\n\[7\] DAMAGE( \| Description\n\[\d+\] [A-Z ]+){12} \| Description\n", game.Run("ui"));
             game.Run("click MODIFIERS");
-            Assert.Matches(@"\[5\] METAL \| Description\n\[6\] GOLDEN", game.Run("ui"));
+            Assert.Matches(@"\[6\] METAL \| Description\n\[7\] GOLDEN", game.Run("ui"));
 
-            game.Run("click ITEMS");
+            game.Run("click Tab_items");
             string items = game.Run("ui");
             Assert.Contains("ITEMS - 5%", items);
-            game.Run("hover 5");
-            Assert.Matches(@"\[5\] STONKS[^\n]*\n\[6\] RoguelikeItem", game.Run("ui"));
             game.Run("hover 6");
-            Assert.Contains("[6] ? |", game.Run("ui"));
+            Assert.Matches(@"\[6\] STONKS[^\n]*\n\[7\] RoguelikeItem", game.Run("ui"));
+            game.Run("hover 7");
+            Assert.Contains("[7] ? |", game.Run("ui"));
 
-            game.Run("click LEVELS");
+            game.Run("click Tab_levels");
             string levels = game.Run("ui");
             Assert.Matches(@"LEVELS - [1-9]\d?%", levels);
-            Assert.Matches(@"\[5\] Field 5 \| \d+\n\[6\] Field 1 ", levels);
+            Assert.Matches(@"\[6\] Field 5 \| \d+\n\[7\] Field 1 ", levels);
         }
     }
 }

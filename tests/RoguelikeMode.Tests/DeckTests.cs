@@ -39,19 +39,19 @@ namespace RoguelikeMode.Tests
             Assert.Contains("Sold 0:2001 for 10 (money 1010, x1 left)", game.Run("click Gleaner"));
             Assert.Contains("Sold 0:2001 for 10 (money 1020, x0 left)", game.Run("click Gleaner"));
             string last = game.Run("ui");
-            Assert.Matches(@"\] Cheerleader \| 70\n\[\d+\] Faction_FACTION_DEPUTIES\n", last);
+            Assert.Matches(@"\] Cheerleader \| 70\n\[\d+\] FactionColumn\n\[\d+\] Faction_FACTION_DEPUTIES\n", last);
             Assert.DoesNotContain("HARVEST", last);
             Assert.DoesNotContain("Sold", game.Run("click Cheerleader"));
             string session = File.ReadAllText(Path.Combine(game.DataDir, "RoguelikeMode", "session.json"));
             Assert.Contains("\"Money\": 1020", session);
             Assert.Contains("\"0:2013\": 1", session);
 
-            game.Run("click ITEMS");
+            game.Run("click Tab_items");
             Assert.Equal(2, Count(game.Run("ui"), "] RoguelikeItem"));
             game.Run("hover RoguelikeItem");
             Assert.Contains("] APPLE", game.Run("ui"));
 
-            game.Run("click ROUTE");
+            game.Run("click Tab_route");
             Assert.Matches(@"STEP 1 / \d+ - NOW\nFREE CARDS", game.Run("ui"));
             game.Run("key RightArrow");
             string next = game.Run("ui");
@@ -65,7 +65,10 @@ namespace RoguelikeMode.Tests
             game.Run("back");
             string screen = game.Run("ui");
             Assert.Contains("[1] DECK", screen);
-            Assert.DoesNotContain("ROUTE", screen);
+            Assert.DoesNotContain("Tab_route", screen);
+            // The tabs and the route take their icons from the game's units and factions.
+            Assert.DoesNotContain("Timeline cast incomplete", game.Output);
+            Assert.DoesNotContain("Item glyph", game.Output);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace RoguelikeMode.Tests
     public class PickTests
     {
         // Only the Harvest faction (units 0:2001..0:2004) is drawn.
-        internal const string HarvestOnly = "'FactionRarity': { '0:1002': 0, '0:1003': 0, '0:1004': 0 }";
+        internal const string HarvestOnly = "'FactionRarity': { '0:1002': 0, '0:1003': 0, '0:1004': 0, '0:1005': 0, '0:1006': 0, '0:1007': 0 }";
 
         [Fact]
         public void UnitPickGrantsRefreshesAndForfeits()

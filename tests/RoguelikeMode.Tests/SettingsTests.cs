@@ -37,14 +37,14 @@ namespace RoguelikeMode.Tests
             game.Run("type Field_starting_budget 5000");
 
             // Starting loadout: Gleaner +2 -1, Apple Tosser +1, Banjo Bard typed past its cap, one bomb.
-            game.Run("click STARTING UNITS");
+            game.Run("click Tab_starting_units");
             game.Run("click Plus_unit_0:2001");
             game.Run("click Plus_unit_0:2001");
             game.Run("click Minus_unit_0:2001");
             game.Run("click Plus_unit_0:2002");
             game.Run("type Field_unit_0:2003 999");
             Assert.Matches(@"\] Gleaner \| 60\n\[\d+\] -\n\[\d+\] \+\n\[\d+\] 1\n", game.Run("ui"));
-            game.Run("click STARTING ITEMS");
+            game.Run("click Tab_starting_items");
             game.Run("click Plus_item_bomb");
             string saved = File.ReadAllText(config);
             Assert.Matches("\"0:2001\": 1,\\s*\"0:2002\": 1,\\s*\"0:2003\": 99", saved);
