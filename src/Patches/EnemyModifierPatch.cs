@@ -318,7 +318,7 @@ namespace RoguelikeMode.Roguelike.Patches
                 foreach (var move in spawnedObject.GetComponentsInChildren<MoveTransform>(true))
                 {
                     move.randomVelocitySpread = 0;
-                    move.sprea = 0;
+                    move.spread = 0;
                     move.projectileSpeedSpread = 0;
                 }
             }

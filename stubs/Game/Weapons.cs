@@ -217,7 +217,7 @@ namespace Landfall.TABS.AI.Components
     public class MoveTransform : MonoBehaviour
     {
         public float randomVelocitySpread = 0.1f;
-        public float sprea = 0.05f;
+        public float spread = 0.05f;
         public float projectileSpeedSpread = 0.1f;
     }
 }
@@ -246,7 +246,7 @@ public class RangeWeapon : Landfall.TABS.Weapon
     public void SetProjectileStats(GameObject spawnedObject, Transform target)
     {
         foreach (ProjectileHit hit in spawnedObject.GetComponentsInChildren<ProjectileHit>(true)) hit.Arm(holder, levelMultiplier);
-        foreach (Landfall.TABS.AI.Components.MoveTransform move in spawnedObject.GetComponentsInChildren<Landfall.TABS.AI.Components.MoveTransform>(true)) move.sprea = spread;
+        foreach (Landfall.TABS.AI.Components.MoveTransform move in spawnedObject.GetComponentsInChildren<Landfall.TABS.AI.Components.MoveTransform>(true)) move.spread = spread;
     }
 }
 
