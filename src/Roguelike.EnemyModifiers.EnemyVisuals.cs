@@ -214,14 +214,15 @@ namespace RoguelikeMode.Roguelike
             // destroys everything it meets, at most four times.
             for (var pass = 0; pass < 4; pass++)
             {
-                // Counts the destroy calls that threw in this pass; a pass where nothing threw
-                // ends the loop.
+                // Counts the behaviours still present after their destroy call in this pass; a
+                // pass where none remain ends the loop.
                 var unblocked = 0;
                 foreach (var behaviour in root.GetComponentsInChildren<MonoBehaviour>(true))
                 {
                     if (behaviour == null) continue;
                     try { DestroyImmediate(behaviour); }
-                    catch { unblocked++; }
+                    catch { }
+                    if (behaviour != null) unblocked++;
                 }
                 // Audio sources are removed on every pass so the copy never plays the prefab's
                 // sounds.
