@@ -125,6 +125,11 @@ namespace RoguelikeMode.Roguelike
             string why;
             var session = TryLoad(SavePath, out why);
             if (session != null) return session;
+            if (IsFromNewerVersion(SavePath))
+            {
+                Log.Warn($"session.json refused ({why}).");
+                return null;
+            }
 
             Log.Warn($"session.json unreadable ({why}); quarantining it.");
             Quarantine();
@@ -175,6 +180,16 @@ namespace RoguelikeMode.Roguelike
                 why = e.Message;
                 return null;
             }
+        }
+
+        private static bool IsFromNewerVersion(string path)
+        {
+            try
+            {
+                var root = JObject.Parse(File.ReadAllText(path));
+                return root["Version"] != null && root["Version"].Value<int>() > RoguelikeSession.CurrentVersion;
+            }
+            catch { return false; }
         }
 
         /// <summary>Upgrades an older save in place. Returns false when no upgrade step exists.</summary>

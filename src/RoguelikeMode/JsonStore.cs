@@ -2,11 +2,11 @@
  * One JSON file in the save directory, behind the session, collection and config stores. Save
  * writes through SaveIO.WriteAtomic and keeps the previous file at <stem>.prev.json; MarkDirty and
  * SaveIfDirty let a caller gather several changes into one write. Load refuses a file written in
- * a newer format than this build's, asks the migrate hook about every other version, the current
- * one included, and lets the normalize hook name a reason to reject the value. A file that fails
- * any of these is quarantined and the .prev copy is tried in its place; a restored copy is saved
- * back as the current file. Load returns null when nothing usable is found, and the caller falls
- * back to what the fallback phrase says.
+ * a newer format than this build's and leaves it in place. It asks the migrate hook about every
+ * other version, the current one included, and lets the normalize hook name a reason to reject the
+ * value. A file that fails either of these is quarantined and the .prev copy is tried in its
+ * place; a restored copy is saved back as the current file. Load returns null when nothing usable
+ * is found, and the caller falls back to what the fallback phrase says.
  */
 using System;
 using System.IO;
@@ -33,6 +33,8 @@ namespace RoguelikeMode
         /// <summary>Written as the first line of the file and skipped again when it is read.</summary>
         private readonly string headerLine;
         private bool dirty;
+        /// <summary>Set by TryLoad when the file it read was written in a newer format.</summary>
+        private bool fromNewer;
 
         public JsonStore(string stem, string label, string fallbackPhrase, int version,
             Func<T, string> normalize, Func<JObject, int, bool> migrate = null, string headerLine = null)
@@ -99,6 +101,11 @@ namespace RoguelikeMode
             {
                 return value;
             }
+            if (fromNewer)
+            {
+                Log.Warn(stem + ".json refused (" + why + "); " + fallbackPhrase + ".");
+                return null;
+            }
 
             // Moved aside rather than deleted, so the next save can't overwrite it and it can
             // still be inspected.
@@ -128,6 +135,7 @@ namespace RoguelikeMode
         /// <summary>The value in one file, or null with the reason in why.</summary>
         private T TryLoad(string path, out string why)
         {
+            fromNewer = false;
             try
             {
                 string text = File.ReadAllText(path);
@@ -140,6 +148,7 @@ namespace RoguelikeMode
                 int fileVersion = root.Value<int?>("Version") ?? 0;
                 if (fileVersion > version)
                 {
+                    fromNewer = true;
                     why = "saved by a newer Roguelike Mode (format " + fileVersion + ", this build reads " + version + ")";
                     return null;
                 }

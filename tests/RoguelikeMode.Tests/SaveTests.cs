@@ -79,6 +79,22 @@ namespace RoguelikeMode.Tests
         }
 
         [Fact]
+        public void SessionFromANewerBuildIsRefusedAndLeftInPlace()
+        {
+            Harness game = SaveEachTwice();
+            string path = HomeTests.SaveFile(game, "session.json");
+            JObject newer = HomeTests.Read(game, "session.json");
+            newer["Version"] = 99;
+            File.WriteAllText(path, newer.ToString());
+            Harness.Restart(game.DataDir);
+            game.Run("click ROGUELIKE");
+            Assert.Contains("session.json refused (saved by a newer Roguelike Mode", game.Output);
+            Assert.DoesNotContain("Run restored", game.Output);
+            Assert.Equal(newer.ToString(), File.ReadAllText(path));
+            Assert.DoesNotContain(Directory.GetFiles(Path.Combine(game.DataDir, "RoguelikeMode")), f => Path.GetFileName(f).StartsWith("session.bad."));
+        }
+
+        [Fact]
         public void CollectionIsSavedWhenTheGameQuits()
         {
             // The collection is saved as cards are won; a save that fails (its temporary file blocked) leaves it
