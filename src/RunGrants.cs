@@ -507,6 +507,10 @@ namespace RoguelikeMode.Roguelike
                 return;
             }
             // Claimed lists are kept per faction and created on the first claim.
+            if (s.ClaimedMilestones == null)
+            {
+                s.ClaimedMilestones = new Dictionary<string, List<int>>();
+            }
             if (!s.ClaimedMilestones.TryGetValue(factionId, out var claimed))
             {
                 s.ClaimedMilestones[factionId] = claimed = new List<int>();
