@@ -2,7 +2,7 @@
  * Draws the time bonus timer as an overlay. Ensure builds one static instance on a root canvas
  * from UiFactory. Each frame, Sync copies TimeBonusTimer's static values into a radial ring that
  * shows the current period and a chest bar that shows the remaining chance. Close destroys the
- * overlay, and OnDestroy clears the static handle so the next Ensure builds a new one.
+ * overlay and clears the static handle, so the next Ensure builds a new one.
  */
 using UnityEngine;
 using UnityEngine.UI;
@@ -29,10 +29,13 @@ namespace RoguelikeMode.Roguelike.UI
 
         public static void Close()
         {
-            // Unity's Destroy takes effect at the end of the frame, so the instance is cleared in
-            // OnDestroy rather than here.
+            // Unity's Destroy takes effect at the end of the frame, so the instance is cleared
+            // here at once, letting an Ensure in the same frame build a new one.
             if (instance != null)
+            {
                 Destroy(instance.gameObject);
+                instance = null;
+            }
         }
 
         /// <summary>Idempotent.</summary>
