@@ -836,7 +836,9 @@ namespace RoguelikeMode.Roguelike.UI
                 rig.Tick(0f, false, false, FlipRotation(), true);
                 rig.Invalidate();
             }
-            spinRoutine = StartCoroutine(SpinRoutine(SpinTime(fromDeg), SpinTime(toDeg), toDeg, totalSec, done));
+            float fromT = SpinTime(fromDeg), toT = SpinTime(toDeg);
+            Coroutine started = StartCoroutine(SpinRoutine(fromT, toT, toDeg, totalSec, done));
+            if (fromT < toT) spinRoutine = started;            // otherwise the routine already finished
         }
 
         private IEnumerator SpinRoutine(float fromT, float toT, float toDeg, float totalSec, Action done)
