@@ -190,7 +190,7 @@ namespace RoguelikeMode.Roguelike.UI
             if (Content == null || Panel == null || cells.Count == 0) return;
             float rowHeight = Layout.cellSize.y;
             // While hidden the panel measures zero and every cell would look off-camera.
-            if (rowHeight <= 1f) return;
+            if (rowHeight <= 1f || Panel.rect.height <= 1f) return;
             float scroll = Content.anchoredPosition.y; // content moves up = this value grows.
             float panelHeight = Panel.rect.height;
             float keepMargin = rowHeight * CellKeepMargin;

@@ -112,7 +112,7 @@ namespace Landfall.TABS
             GameServices.Ensure();
             Basics();
             Transform canvas = Canvas("Canvas");
-            Transform safeSpace = Rect("SafeSpace", Rect("TitleSafe", canvas));
+            Transform safeSpace = Fill(Rect("SafeSpace", Fill(Rect("TitleSafe", canvas))));
             Transform main = Rect("Main", safeSpace);
             Transform group = Rect("Group", main);
             Button campaign = MenuButton(group, "CampaignButton", "MAINMENU_CAMPAIGN");
@@ -212,6 +212,14 @@ namespace Landfall.TABS
             var go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);
             return go.transform;
+        }
+
+        // The title's safe area covers the whole canvas.
+        static Transform Fill(Transform t)
+        {
+            var rect = (RectTransform)t;
+            rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.sizeDelta = Vector2.zero;
+            return t;
         }
 
         internal static TextMeshProUGUI Text(Transform parent, string name, string text)
