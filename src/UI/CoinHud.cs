@@ -31,7 +31,7 @@ namespace RoguelikeMode.Roguelike.UI
         private static bool harvestedIconColorValid;
         private static Color harvestedIconColor = Color.white;
         private static float harvestedIconSize;
-        private static float harvestedGap;
+        private static float harvestedGap = DefaultGap;
         /// <summary>
         /// Set when a capture completes or throws; while it is false, a new HarvestFromBattle call
         /// polls again and Gap ignores harvestedGap.
@@ -196,7 +196,7 @@ namespace RoguelikeMode.Roguelike.UI
             }
 
             // Set even when no text or image was found, so polling stops and those values keep
-            // their defaults; with no text, harvestedGap stays 0, which Gap accepts.
+            // their defaults; with no text, harvestedGap stays at DefaultGap.
             harvested = true;
             Log.Debug("Coin HUD harvested (sprite=" + (harvestedCoin != null ? harvestedCoin.name : "none")
                 + ", font=" + (harvestedFont != null ? harvestedFont.name : "none")
