@@ -258,6 +258,11 @@ namespace RoguelikeMode.Roguelike.UI
             var labelGroup = label.GetComponent<CanvasGroup>();
             while (t < 1f)
             {
+                if (label == null)
+                {
+                    selling = false;
+                    yield break;
+                }
                 t += Time.unscaledDeltaTime / SellLabelSec;
                 float p = Mathf.Clamp01(t);
                 label.anchoredPosition = start + Vector2.up * (SellLabelRise * (1f - (1f - p) * (1f - p)));
@@ -974,7 +979,7 @@ namespace RoguelikeMode.Roguelike.UI
 
         private void BuildTextCell(Transform parent, string label, string second)
         {
-            Vector2 size = CellSize(null);
+            Vector2 size = CellSize(null) / DeckCardScale;
             if (!string.IsNullOrEmpty(second)) label = label + "\n" + second;
             var text = UiFactory.CreateText(parent, "Label", label, 22f, Vector2.zero, size, TextAlignmentOptions.Center);
             text.enableWordWrapping = true;
