@@ -272,13 +272,24 @@ namespace RoguelikeMode.Roguelike.UI
             Texture2D t2 = sprite.texture;
             if (t2 == null) return false;
             Rect r;
-            try { r = sprite.textureRect; } catch (System.Exception) { r = sprite.rect; }
+            try { r = sprite.textureRect; } catch (System.Exception) { r = PageRectFromUv(sprite, t2); }
             if (r.width <= 0f || r.height <= 0f) return false;
             WarnOnRotatedPackingOnce(sprite);
             tex = t2;
             uvRect = new Vector4(r.x / t2.width, r.y / t2.height, r.width / t2.width, r.height / t2.height);
             aspect = r.width / r.height;
             return true;
+        }
+
+        // Pixel rect on the texture page covered by the sprite's mesh uvs
+        // (used for tightly packed sprites); empty when there are no uvs.
+        private static Rect PageRectFromUv(Sprite sprite, Texture2D page)
+        {
+            Vector2[] uv = sprite.uv;
+            if (uv == null || uv.Length == 0) return Rect.zero;
+            Vector2 min = uv[0], max = uv[0];
+            for (int i = 1; i < uv.Length; i++) { min = Vector2.Min(min, uv[i]); max = Vector2.Max(max, uv[i]); }
+            return Rect.MinMaxRect(min.x * page.width, min.y * page.height, max.x * page.width, max.y * page.height);
         }
 
         // The backdrop shader has no packing-rotation term: warn once when a
