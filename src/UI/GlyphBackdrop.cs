@@ -404,7 +404,7 @@ namespace RoguelikeMode.Roguelike.UI {
             try {
                 area = sprite.textureRect;
             } catch (Exception) {
-                area = sprite.rect; // textureRect unavailable: fall back to the sprite rect
+                area = UvBounds(sprite, atlas); // textureRect unavailable: use the frame's UV bounds in the atlas
             }
             // A zero-sized frame would give a zero width or height and divide by zero in the
             // aspect, so it is rejected.
@@ -417,6 +417,21 @@ namespace RoguelikeMode.Roguelike.UI {
             uvRect = new Vector4(area.x / atlas.width, area.y / atlas.height, area.width / atlas.width, area.height / atlas.height);
             aspect = area.width / area.height;
             return true;
+        }
+
+        /// <summary>
+        /// The bounding box of the sprite's mesh UVs, in atlas pixels; Rect.zero if it has none.
+        /// </summary>
+        private static Rect UvBounds(Sprite sprite, Texture2D atlas) {
+            Vector2[] uv = sprite.uv;
+            if (uv == null || uv.Length == 0)
+                return Rect.zero;
+            Vector2 min = uv[0], max = uv[0];
+            for (int i = 1; i < uv.Length; i++) {
+                min = Vector2.Min(min, uv[i]);
+                max = Vector2.Max(max, uv[i]);
+            }
+            return Rect.MinMaxRect(min.x * atlas.width, min.y * atlas.height, max.x * atlas.width, max.y * atlas.height);
         }
 
         private static bool packingWarned;

@@ -2,6 +2,7 @@
  * Textures hold their size and settings; Texture2D keeps a plain pixel array, and loading a PNG
  * reads its size from the IHDR header and gives blank pixels. Nothing is drawn. */
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -80,6 +81,9 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
+        /* The corners of the rect over the texture, as a full-rect mesh has them. */
+        public Vector2[] uv => new[] { rect.min, new Vector2(rect.xMax, rect.yMin), new Vector2(rect.xMin, rect.yMax), rect.max }
+            .Select(c => new Vector2(c.x / texture.width, c.y / texture.height)).ToArray();
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
