@@ -1492,6 +1492,11 @@ namespace RoguelikeMode.Roguelike.UI
                 UnityEngine.Object.Destroy(shadowRt.gameObject);
                 shadowRt = null;
             }
+            if (hitArea != null)
+            {
+                UnityEngine.Object.Destroy(hitArea.gameObject);
+                hitArea = null;
+            }
             if (stageTile != null)
             {
                 // Hides the rig's meshes from the stage before the tile is released.
