@@ -76,10 +76,13 @@ namespace RoguelikeMode.Roguelike.UI
             // Partition u = m*x+b (u=0 is the plot's left edge) into the left ramp,
             // the plateau and the right ramp.
             cuts[0] = (0f - b) / m;
-            // The Min and Max keep the cuts ordered when the ramps overlap: with Width 100, Left
-            // 70 and Right 50, cuts 1 and 2 both sit at u=70 and the plateau is empty.
-            cuts[1] = (Mathf.Min(Edge.Left, ew) - b) / m;
-            cuts[2] = (Mathf.Max(ew - Edge.Right, Mathf.Min(Edge.Left, ew)) - b) / m;
+            // When the ramps overlap, cuts 1 and 2 both sit where the ramps meet: with Width 100,
+            // Left 70 and Right 50, that is u=100*70/120 and the plateau is empty.
+            var lc = Mathf.Min(Edge.Left, ew);
+            var rc = Mathf.Max(ew - Edge.Right, lc);
+            if (Edge.Left + Edge.Right > ew) lc = rc = ew * Edge.Left / (Edge.Left + Edge.Right);
+            cuts[1] = (lc - b) / m;
+            cuts[2] = (rc - b) / m;
             cuts[3] = (ew - b) / m;
 
             stream.Clear();
