@@ -187,7 +187,7 @@ namespace RoguelikeMode.Roguelike.UI
             slot.SoldOut = soldGo;
             // An offer already sold when the shop opens shows the marker, and BuildSlotView gives
             // it no view.
-            if (offer.Sold) MarkSold(slot);
+            if (offer != null && offer.Sold) MarkSold(slot);
 
             // Cells are added in index order, so slots[i].Index == i, which Buy relies on when it
             // indexes slots directly.
@@ -268,6 +268,7 @@ namespace RoguelikeMode.Roguelike.UI
             if (slot.Offer.Price > money)
             {
                 // Out of coin: the card refuses with a little side shake and changes nothing.
+                slot.Mover.anchoredPosition = slot.Home;
                 StartCoroutine(ShakeRoutine(slot.Mover));
                 return false;
             }
