@@ -23,7 +23,7 @@ namespace RoguelikeMode.Roguelike.UI {
         const float MaxStep = 1f / 30f;
 
         /// <summary>
-        /// The live cover. OnDestroy clears it, so the next Raise builds a fresh one.
+        /// The live cover. The end of the fade-out or OnDestroy clears it, so the next Raise builds a fresh one.
         /// </summary>
         static TransitionCover instance;
 
@@ -161,7 +161,10 @@ namespace RoguelikeMode.Roguelike.UI {
                 case Phase.FadingOut:
                     alpha = Mathf.Max(0f, alpha - dt / FadeOutSec);
                     Apply();
-                    if (alpha <= 0f) Destroy(gameObject);
+                    if (alpha <= 0f) {
+                        if (instance == this) instance = null;
+                        Destroy(gameObject);
+                    }
                     break;
             }
         }
