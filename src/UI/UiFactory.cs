@@ -281,10 +281,12 @@ namespace RoguelikeMode.Roguelike.UI
             var panel = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(ScrollRect), typeof(RectMask2D));
             panel.transform.SetParent(parent, false);
             var panelRect = panel.GetComponent<RectTransform>();
-            // Only the anchors are set to fill the parent; the offsets keep whatever a new
-            // RectTransform starts with.
+            // The anchors fill the parent and zero offsets make the panel exactly the parent's
+            // size.
             panelRect.anchorMin = Vector2.zero;
             panelRect.anchorMax = Vector2.one;
+            panelRect.offsetMin = Vector2.zero;
+            panelRect.offsetMax = Vector2.zero;
             panel.GetComponent<Image>().color = color;
 
             var contentGo = new GameObject("Content", typeof(RectTransform), typeof(TLayout), typeof(ContentSizeFitter));
