@@ -1,5 +1,5 @@
 /*
- * Jobs 14 to 16 of the program: a run's battle loads with the run's roster, budget, bonuses and rolled
+ * A run's battle loads with the run's roster, budget, bonuses and rolled
  * enemy modifiers; a won battle shows the recap, settles the kill gold (golden, MIDAS) and moves the run
  * on; a lost one offers RETRY and HOME. Each test starts from a run the program saved at NEW GAME, edited
  * to stand on a battle as a drafted run would, and continued after a restart.

@@ -1,4 +1,4 @@
-/* Job 12 of the program: the COLLECTION screen shows CARDS, ITEMS and LEVELS with the share discovered, owned
+/* The COLLECTION screen shows CARDS, ITEMS and LEVELS with the share discovered, owned
    entries first, and lists the bonuses and modifiers. */
 using System.IO;
 using System.Text.RegularExpressions;

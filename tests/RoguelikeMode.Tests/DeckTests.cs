@@ -1,4 +1,4 @@
-/* Job 11 of the program: the DECK button of a run shows its cards (filtered by faction), its items and its route,
+/* The DECK button of a run shows its cards (filtered by faction), its items and its route,
    which the arrow keys step through; a unit is sold for gold, but never the last one. */
 using System.IO;
 using System.Text.RegularExpressions;

@@ -1,4 +1,4 @@
-/* Job 10 of the program: a new run's free cards, turned face up one click at a time, then all granted. */
+/* A new run's free cards, turned face up one click at a time, then all granted. */
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;

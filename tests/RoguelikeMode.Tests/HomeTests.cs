@@ -1,5 +1,5 @@
 /*
- * Jobs 3, 4 and 5 of the program: the roguelike home screen with its buttons and crown picker, a new run
+ * The roguelike home screen with its buttons and crown picker, a new run
  * built from the settings and the crown (asking first, and archiving, when a run exists), and a run
  * continued after the program restarts on the same event with the same offers.
  */

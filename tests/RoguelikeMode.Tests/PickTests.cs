@@ -1,5 +1,5 @@
 /*
- * Jobs 6, 7 and 8 of the program: the unit, level and bonus picks of a run, each driven from the
+ * The unit, level and bonus picks of a run, each driven from the
  * program's start as a player does. A config.json, as the settings screen saves it, narrows what a
  * run draws where a test needs a known case; Play carries a run on to a given screen.
  */

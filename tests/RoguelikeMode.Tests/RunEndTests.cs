@@ -1,5 +1,5 @@
 /*
- * Job 17 of the program: winning the run's last battle shows the win screen with the run's time, crown
+ * Winning the run's last battle shows the win screen with the run's time, crown
  * and retries, and the collection records the win, the winning units and the next crown level, once.
  */
 using Newtonsoft.Json.Linq;

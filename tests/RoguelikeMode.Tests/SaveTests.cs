@@ -1,5 +1,5 @@
 /*
- * Job 18 of the program and issue 5's stores: session.json, collection.json and config.json are written
+ * The saves session.json, collection.json and config.json are written
  * through their stores with a .prev copy and read back on the next start; a damaged file is set aside
  * and its .prev copy used (or the defaults, when that is damaged too); the collection is saved when the
  * game quits.

@@ -1,4 +1,4 @@
-/* Job 13 of the program: the settings screen clamps a typed value and saves it to config.json, refuses a
+/* The settings screen clamps a typed value and saves it to config.json, refuses a
    non-number, resets an entry, a section and a category, and sets the starting loadout with the grid's [-]
    and [+]; HomeTests starts a new run from what config.json holds. */
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * Job 9 of the program: the shop reached through a run's first two battles. Every offer costs 6000
+ * The shop reached through a run's first two battles. Every offer costs 6000
  * (config.json) against a purse of 10000 and a little, so one buy goes through and the next is refused.
  */
 using System.Linq;

@@ -1,5 +1,5 @@
 /*
- * Jobs 1 and 2 of the program: the mod starts through the loader (or, when a critical game member or
+ * The mod starts through the loader (or, when a critical game member or
  * patch is missing, disables itself and stays off the menu) and adds its entry to the main menu, whose
  * own buttons give way while a mod screen is open. The mod starts once per process, so the disabled
  * start runs the program itself in a child process, with a startup hook taking away what a game update
