@@ -153,7 +153,7 @@ namespace RoguelikeMode.Roguelike.UI
             if (slot.Offer.Kind == ShopOfferKind.Item && slot.Offer.Item != null)
                 view = Build3DItem(slot.Offer.Item, holder, shadowLayer, ShopRtHeight, () => Buy(captured));
             else if (slot.Offer.Card != null)
-                view = Build3DCard(slot.Offer.Card, holder, shadowLayer, ShopRtHeight, () => Buy(captured), curse: true);
+                view = Build3DCard(slot.Offer.Card, holder, shadowLayer, ShopRtHeight, () => Buy(captured), tintable: true);
             if (view == null)
             {
                 Log.Warn("Shop: no 3D view for slot " + slot.Index + " (" + slot.Offer.OfferId + ").");
